@@ -5,6 +5,10 @@ using System.Threading;
 using System.Threading.Tasks;
 namespace MelmeVex {
 /// <summary>
+/// The libVLC player state in which the media has played to its end (libvlc_Ended).
+/// </summary>
+public static class PlaybackState{public const int Stopped=6;}
+/// <summary>
 /// Wraps one libVLC instance and one player drawing into the given window. Play, Stop and Dispose
 /// are serialised by the semaphore, and while Changing is set every getter returns a neutral value
 /// instead of calling into the player.
@@ -33,6 +37,7 @@ const string Dll="libvlc.dll";[DllImport(Dll,CallingConvention=CallingConvention
 [DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]private static extern int libvlc_video_set_spu(IntPtr player,int id);
 [DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]private static extern void libvlc_track_description_list_release(IntPtr description);
 [DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]private static extern int libvlc_media_player_is_seekable(IntPtr player);[DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]private static extern void libvlc_media_player_set_position(IntPtr player,float fraction);
+[DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]private static extern void libvlc_audio_set_mute(IntPtr player,int mute);[DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]private static extern int libvlc_audio_get_mute(IntPtr player);[DllImport(Dll,CallingConvention=CallingConvention.Cdecl)]private static extern void libvlc_media_player_next_frame(IntPtr player);
 IntPtr instance,player;bool disposed;
 public bool Changing{get;private set;}readonly SemaphoreSlim serial=new SemaphoreSlim(1,1);
 public Engine(IntPtr window){
@@ -91,6 +96,13 @@ public void Crop(int level){if(disposed||Changing)return;uint w,h;if(libvlc_vide
 /// </summary>
 public System.Collections.Generic.List<Track> Tracks(bool subtitles){var result=new System.Collections.Generic.List<Track>();if(disposed||Changing)return result;IntPtr description=subtitles?libvlc_video_get_spu_description(player):libvlc_audio_get_track_description(player);try{var node=description;while(node!=IntPtr.Zero){TrackNative item=(TrackNative)Marshal.PtrToStructure(node,typeof(TrackNative));result.Add(new Track{Id=item.Id,Name=FromUtf8(item.Name)});node=item.Next;}}finally{if(description!=IntPtr.Zero)libvlc_track_description_list_release(description);}return result;}
 public void SelectTrack(bool subtitles,int id){if(disposed||Changing)return;if(subtitles)libvlc_video_set_spu(player,id);else libvlc_audio_set_track(player,id);}
+public void Mute(bool muted){if(!disposed&&!Changing)libvlc_audio_set_mute(player,muted?1:0);}
+public bool Muted(){return !disposed&&!Changing&&libvlc_audio_get_mute(player)==1;}
+/// <summary>
+/// Forward steps one frame (libVLC pauses for it); libVLC has no previous frame, so a step back
+/// seeks back by one frame at 25 fps.
+/// </summary>
+public void Frame(int delta){if(disposed||Changing)return;if(delta>0)libvlc_media_player_next_frame(player);else libvlc_media_player_set_time(player,Math.Max(0,libvlc_media_player_get_time(player)-40));}
 public class Track{public int Id;public string Name;public override string ToString(){return Name;}}
 /// <summary>
 /// The field order must match the native description node, because PtrToStructure reads it

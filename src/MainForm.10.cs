@@ -18,8 +18,8 @@ public sealed partial class MainForm : Form {
     if(engine==null || closing) return;
     if((DateTime.Now-lastEpgPaint).TotalSeconds>=5){lastEpgPaint=DateTime.Now;channels.Invalidate();epg.Invalidate();}
     if(!testing){
-      if((DateTime.UtcNow-lastWebSync).TotalSeconds>=30)SyncWebPlaylist();
-      CheckAppUpdate(false);
+      if((DateTime.UtcNow-lastWebSync).TotalSeconds>=30)SyncWebPlaylists();
+      ScheduleUpdateCheck(false);
     }
     if(!testing && (DateTime.Now-lastLicenseRefresh).TotalSeconds>=60)RefreshLicense();
     if((DateTime.Now-lastCleanup).TotalSeconds>=60){lastCleanup=DateTime.Now;rowEpg.Clear();rowProgrammes.Clear();channels.Invalidate();
@@ -57,16 +57,16 @@ public sealed partial class MainForm : Form {
     }
     if(s==6)await OfferNextEpisode();
     if((DateTime.Now-lastSave).TotalSeconds>=10){SaveMark();Save();lastSave=DateTime.Now;}
-    if(current!=null&&current.Kind=="live"){Programme pr=schedule.FirstOrDefault(p=>DateTime.Now>=p.Start&&DateTime.Now<p.Stop);if(pr!=null)details.Text=pr.ToString();}
+    if(current!=null&&current.Kind=="live"){Programme pr=schedule.FirstOrDefault(p=>DateTime.Now>=p.Start&&DateTime.Now<p.End);if(pr!=null)details.Text=pr.ToString();}
     if(monitorEnabled && (DateTime.Now-lastCpuSample).TotalSeconds>=2){Process p=Process.GetCurrentProcess();
       // Process CPU time delta ÷ wall time delta ÷ cores. For example, 400 ms over 2000 ms on 4
       // cores gives 5.0%.
       try{TimeSpan total=p.TotalProcessorTime;cpu=Math.Max(0,(total-lastCpu).TotalMilliseconds/(DateTime.Now-lastCpuSample).TotalMilliseconds/Environment.ProcessorCount*100);lastCpu=total;lastCpuSample=DateTime.Now;monitor.Text="CPU app: "+cpu.ToString("0.0")+"% • RAM app: "+p.WorkingSet64/1048576+" MB · Állapot: "+s+" • Újracsatlakozás: "+totalRetries;}finally{p.Dispose();}
     }
   }
-  private async void BtnPrevCloud_Click(object sender,EventArgs e){ await ChangeEpisode(-1); }
-  private async void BtnNextCloud_Click(object sender,EventArgs e){ await ChangeEpisode(+1); }
-  async Task TestPlayback(string path)
+  private async void BtnPrevCloud_Click(object sender,EventArgs e){ await PlayEpisode(-1); }
+  private async void BtnNextCloud_Click(object sender,EventArgs e){ await PlayEpisode(+1); }
+  public async Task TestPlayback(string path)
   {
     try
     {
@@ -109,9 +109,10 @@ public sealed partial class MainForm : Form {
   }
 
   protected override async void OnKeyDown(KeyEventArgs e) {
-    if(e.KeyCode == Keys.Escape || e.KeyCode == Keys.F11 || e.KeyCode == Keys.Enter) { ExitFull(); e.Handled = true; return; }
-    if(current != null && current.Kind == "episode" && (e.KeyCode == Keys.Prior || e.KeyCode == Keys.Next)) { await ChangeEpisode(e.KeyCode == Keys.Prior ? -1 : 1); e.Handled = true; return; }
-    if(current != null && current.Kind == "live" && (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down || e.KeyCode == Keys.Prior || e.KeyCode == Keys.Next)) { await ChangeChannel(e.KeyCode == Keys.Up || e.KeyCode == Keys.Prior ? -1 : 1); e.Handled = true; }
+    base.OnKeyDown(e); if(e.Handled) return;
+    if(e.KeyCode == Keys.Escape) { ExitFull(); e.Handled = true; return; }
+    if(current != null && current.Kind == "episode" && (e.KeyCode == Keys.Prior || e.KeyCode == Keys.Next)) { await PlayEpisode(e.KeyCode == Keys.Prior ? -1 : 1); e.Handled = true; return; }
+    if(current != null && current.Kind == "live" && (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down || e.KeyCode == Keys.Prior || e.KeyCode == Keys.Next)) { await Channel(e.KeyCode == Keys.Up || e.KeyCode == Keys.Prior ? -1 : 1); e.Handled = true; }
   }
 }
 }

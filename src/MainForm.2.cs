@@ -10,16 +10,16 @@ using System.Net.Http;
 using System.Web.Script.Serialization;
 namespace MelmeVex {
     public sealed partial class MainForm:Form{
-        Stopwatch idleClock=Stopwatch.StartNew();System.Windows.Forms.Timer idleTimer=new System.Windows.Forms.Timer{Interval=1000};DateTime lastWebSync=DateTime.MinValue;DateTime lastUpdateAttempt=DateTime.MinValue;WindowsLicense license=new WindowsLicense();Label licenseFooter=new Label();DateTime lastLicenseRefresh=DateTime.MinValue;CancellationTokenSource lifetime=new CancellationTokenSource();
-        Dictionary<string,List<Item>> library=new Dictionary<string,List<Item>>();List<Item> visible=new List<Item>();ListBox categories=new ListBox();ListBox channels=new ListBox();ListBox epg=new ListBox();FlowLayoutPanel tiles=new FlowLayoutPanel();Panel video=new Panel();SurfacePanel playerHost=new SurfacePanel();Panel catalogue=new Panel();
-        Label status=new Label();Label now=new Label();Label heading=new Label();Label details=new Label();Label time=new Label();RoundedPictureBox poster=new RoundedPictureBox();TextBox synopsis=new TextBox();HashSet<string> metadataLoaded=new HashSet<string>();List<Button> episodeButtons=new List<Button>();TextBox search=new TextBox();ComboBox order=new ComboBox();System.Windows.Forms.Timer timer=new System.Windows.Forms.Timer();
-        /// <summary>
-        /// At most four artwork downloads run at once through the semaphore.
-        /// </summary>
-        SemaphoreSlim artworkLimit=new SemaphoreSlim(4);HttpClient artworkHttp=new HttpClient();Dictionary<string,Programme> rowProgrammes=new Dictionary<string,Programme>();DateTime lastEpgPaint=DateTime.MinValue;Dictionary<string,string> rowEpg=new Dictionary<string,string>();Queue<Item> epgRows=new Queue<Item>();DateTime lastCleanup=DateTime.MinValue;
-        string kind="live";string group="Összes";List<Item> episodeQueue=new List<Item>();long lastTime=-1;DateTime lastProgress=DateTime.Now;DateTime lastSave=DateTime.Now;DateTime retryAt=DateTime.MinValue;int lastCrop=-1;List<Programme> schedule=new List<Programme>();Label monitor=new Label();DateTime lastCpuSample=DateTime.Now;TimeSpan lastCpu=TimeSpan.Zero;
-        Color Background=Color.FromArgb(13,17,27);Color Card=Color.FromArgb(23,30,43);Dictionary<string,SoftButton> navigationButtons=new Dictionary<string,SoftButton>();int endedEpisodeToken=-1;
         public MainForm(Saved state,bool test=false){
+            licenseFooter=new Label();lastLicenseRefresh=DateTime.MinValue;lifetime=new CancellationTokenSource();
+            library=new Dictionary<string,List<Item>>();visible=new List<Item>();categories=new ListBox();channels=new ListBox();epg=new ListBox();tiles=new FlowLayoutPanel();video=new Panel();playerHost=new SurfacePanel();catalogue=new Panel();
+            status=new Label();now=new Label();heading=new Label();details=new Label();time=new Label();poster=new RoundedPictureBox();synopsis=new TextBox();metadataLoaded=new HashSet<string>();episodeButtons=new List<Button>();search=new TextBox();order=new ComboBox();timer=new System.Windows.Forms.Timer();
+            /// <summary>
+            /// At most four artwork downloads run at once through the semaphore.
+            /// </summary>
+            artworkLimit=new SemaphoreSlim(4);artworkHttp=new HttpClient();rowProgrammes=new Dictionary<string,Programme>();lastEpgPaint=DateTime.MinValue;rowEpg=new Dictionary<string,string>();epgRows=new Queue<Item>();lastCleanup=DateTime.MinValue;
+            kind="live";group="Összes";episodeQueue=new List<Item>();lastTime=-1;lastProgress=DateTime.Now;lastSave=DateTime.Now;retryAt=DateTime.MinValue;lastCrop=-1;schedule=new List<Programme>();monitor=new Label();lastCpuSample=DateTime.Now;lastCpu=TimeSpan.Zero;
+            Background=Color.FromArgb(13,17,27);Card=Color.FromArgb(23,30,43);navigationButtons=new Dictionary<string,SoftButton>();endedEpisodeToken=-1;
             // The state and test flag are stored first because later steps read saved, such as the
             // monitor setting and the language.
             testing=test;saved=state;
@@ -42,7 +42,7 @@ namespace MelmeVex {
             // Image.FromFile keeps the logo file open for as long as the image lives.
             var brand=new Panel{Dock=DockStyle.Fill};var logo=new PictureBox{Width=38,Dock=DockStyle.Left,SizeMode=PictureBoxSizeMode.Zoom};var logoPath=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"vibe.png");if(File.Exists(logoPath))logo.Image=Image.FromFile(logoPath);var wordmark=new Label{Text="MELMEVEX",Font=new Font("Segoe UI Semibold",14),ForeColor=Color.White,Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleLeft};brand.Controls.Add(wordmark);brand.Controls.Add(logo);top.Controls.Add(brand,0,0);
             heading.Text="Élő TV";heading.Font=new Font("Segoe UI Semibold",23);heading.Dock=DockStyle.Fill;heading.TextAlign=ContentAlignment.MiddleLeft;top.Controls.Add(heading,1,0);
-            var actions=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.RightToLeft,WrapContents=false};actions.Controls.Add(B("Lista hozzáadása",async()=>await AddPlaylist()));actions.Controls.Add(B("QR-kód",async()=>await AddByQr()));actions.Controls.Add(B("Fájl",async()=>await OpenLocal()));var refresh=B("↻",async()=>await RefreshAll());refresh.AutoSize=false;refresh.Size=new Size(44,40);actions.Controls.Add(refresh);top.Controls.Add(actions,2,0);
+            var actions=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.RightToLeft,WrapContents=false};actions.Controls.Add(B("Lista hozzáadása",async()=>await Import()));actions.Controls.Add(B("QR-kód",async()=>await RemoteImport()));actions.Controls.Add(B("Fájl",async()=>await ImportFile()));var refresh=B("↻",async()=>await RefreshLists());refresh.AutoSize=false;refresh.Size=new Size(44,40);actions.Controls.Add(refresh);top.Controls.Add(actions,2,0);
             var body=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=3};body.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,164));body.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,224));body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));root.Controls.Add(body,0,1);
             var menu=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,Padding=new Padding(0,8,0,0)};
             // Each navigation button is stored under its caption, and the caption is also passed
@@ -54,7 +54,7 @@ namespace MelmeVex {
             // null selection is ignored.
             StyleList(categories);categories.Dock=DockStyle.Fill;categories.SelectedIndexChanged+=(s,e)=>{if(categories.SelectedItem==null)return;group=((Category)categories.SelectedItem).Name;page=0;Filter();};
             var categoryPanel=new SurfacePanel{Dock=DockStyle.Fill,Padding=new Padding(12,18,12,14),BackColor=Card,Margin=new Padding(0,0,6,0)};var categorySearch=new TextBox{Dock=DockStyle.Top,BackColor=Card,ForeColor=Color.White,BorderStyle=BorderStyle.None};var categoryLabel=new Label{Dock=DockStyle.Top,Height=34,Text="KATEGÓRIÁK",ForeColor=Color.FromArgb(156,171,193),Font=new Font("Segoe UI Semibold",9)};
-            categorySearch.TextChanged+=(s,e)=>RenderCategories();categoryPanel.Controls.Add(categories);categoryPanel.Controls.Add(categorySearch);categoryPanel.Controls.Add(categoryLabel);body.Controls.Add(categoryPanel,1,0);
+            categorySearch.TextChanged+=(s,e)=>BuildCategories(categorySearch.Text);categoryPanel.Controls.Add(categories);categoryPanel.Controls.Add(categorySearch);categoryPanel.Controls.Add(categoryLabel);body.Controls.Add(categoryPanel,1,0);
             var right=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2};right.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,43));right.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,57));body.Controls.Add(right,2,0);
             catalogue.Dock=DockStyle.Fill;catalogue.Padding=new Padding(12,0,12,0);right.Controls.Add(catalogue,0,0);
             // Search text and sort order both reset the page to zero for the same reason as a
@@ -70,8 +70,8 @@ namespace MelmeVex {
             // work starts. Metadata is not awaited, so several selections can have lookups running
             // at once. A null selection still clears the detail view before the method returns
             // early. Only live items load a schedule.
-            tiles.Dock=DockStyle.Fill;tiles.AutoScroll=true;tiles.Padding=new Padding(4);StyleList(channels);channels.Dock=DockStyle.Fill;channels.SelectedIndexChanged+=async(s,e)=>{var contentItem=channels.SelectedItem as Item;ui(()=>UpdateSelectionDetail(contentItem));if(contentItem==null)return;if(contentItem.Kind=="series"&&contentItem.Seasons.Count==0)await LoadEpisodes(contentItem);if(saved.Favorites.Contains(contentItem.Key))previewed.Add(contentItem.Key);if(contentItem.Kind!="local")ShowMetadata(contentItem).Forget();ui(()=>{if(contentItem!=null&&saved.Favorites.Contains(contentItem.Key))previewed.Add(contentItem.Key);});if(contentItem.Kind=="live")await ShowSchedule(contentItem);};channels.DoubleClick+=async(s,e)=>await PlaySelected();channels.KeyDown+=async(s,e)=>{if(e.KeyCode==Keys.Enter){e.Handled=true;await PlaySelected();}};channels.DisplayMember="Name";catalogue.Controls.Add(tiles);catalogue.Controls.Add(channels);catalogue.Controls.Add(pager);catalogue.Controls.Add(controls);
-            localTools=new Panel{Dock=DockStyle.Top,Height=54,Visible=false};var localButtons=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=false};localButtons.Controls.Add(B("USB / HDD",async()=>await AddHard()));localButtons.Controls.Add(B("Hálózat",async()=>await AddSamba()));localTools.Controls.Add(localButtons);catalogue.Controls.Add(localTools);
+            tiles.Dock=DockStyle.Fill;tiles.AutoScroll=true;tiles.Padding=new Padding(4);StyleList(channels);channels.Dock=DockStyle.Fill;channels.SelectedIndexChanged+=OnChannelSelected;channels.DoubleClick+=OnChannelDoubleClick;channels.KeyDown+=OnChannelKeyDown;channels.DisplayMember="Name";catalogue.Controls.Add(tiles);catalogue.Controls.Add(channels);catalogue.Controls.Add(pager);catalogue.Controls.Add(controls);
+            localTools=new Panel{Dock=DockStyle.Top,Height=54,Visible=false};var localButtons=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=false};localButtons.Controls.Add(B("USB / HDD",async()=>await OpenLocal(false)));localButtons.Controls.Add(B("Hálózat",async()=>await OpenLocal(true)));localTools.Controls.Add(localButtons);catalogue.Controls.Add(localTools);
             playerHost.Dock=DockStyle.Fill;playerHost.Padding=new Padding(16);playerHost.BackColor=Card;right.Controls.Add(playerHost,1,0);
             var inner=new TableLayoutPanel{Dock=DockStyle.Fill,RowCount=5,ColumnCount=1,BackColor=Card};inner.RowStyles.Add(new RowStyle(SizeType.Percent,56));inner.RowStyles.Add(new RowStyle(SizeType.Absolute,48));inner.RowStyles.Add(new RowStyle(SizeType.Absolute,40));inner.RowStyles.Add(new RowStyle(SizeType.Percent,44));inner.RowStyles.Add(new RowStyle(SizeType.Absolute,144));
             playerHost.Controls.Add(inner);
@@ -83,7 +83,7 @@ namespace MelmeVex {
             // array: 110, 76, 120 and 34 pixels. Pause flips the local flag even when no engine
             // exists, so the button label can say "continue" before anything is playing.
             var buttons=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=false};var secondary=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=false};watch=B("▶ Lejátszás",async()=>await PlaySelected());((SoftButton)watch).Primary=true;pause=B("Szünet",()=>{paused=!paused;if(engine!=null)engine.Pause(paused);pause.Text=paused?"Folytatás":"Szünet";});full=B("Teljes képernyő",()=>{if(current!=null)ToggleFull();});var favorite=B("★",()=>Favorite());foreach(var button in new[]{watch,pause,full,favorite}){button.AutoSize=false;button.Size=new Size(new[]{110,76,120,34}[Array.IndexOf(new[]{watch,pause,full,favorite},button)],40);buttons.Controls.Add(button);}secondary.Controls.Add(B("Hang",()=>Tracks(false)));secondary.Controls.Add(B("Felirat",()=>Tracks(true)));infoButton=B("EPG",()=>EpgDialog());secondary.Controls.Add(infoButton);
-            foreach(var button in new[]{B("‹ Epizód",async ()=>await EpisodeStep(-1)),B("Epizód ›",async ()=>await EpisodeStep(1))}){episodeButtons.Add(button);button.Visible=false;secondary.Controls.Add(button);}
+            foreach(var button in new[]{B("‹ Epizód",async ()=>await PlayEpisode(-1)),B("Epizód ›",async ()=>await PlayEpisode(1))}){episodeButtons.Add(button);button.Visible=false;secondary.Controls.Add(button);}
             // The seek bar runs from 0 to 10000, so a value is a fraction of the length in
             // hundredths of a percent: 2500 means a quarter of the way. The dragging flag is set
             // on mouse down and cleared on mouse up, right before seeking. Volume runs from 0 to
@@ -99,6 +99,6 @@ namespace MelmeVex {
             // at the same time, so a Watch tick can arrive before Load has finished. The presence
             // timer is disposed on FormClosed, and the async FormClosing handler returns to the
             // framework at its first await, so closing is not held back by CloseApplication.
-            timer.Interval=500;timer.Tick+=async(s,e)=>await Tick();KeyDown+=async(s,e)=>await Keys_(e);var presenceTimer=new System.Windows.Forms.Timer{Interval=30000};presenceTimer.Tick+=async(s,e)=>await Watch();Shown+=(s,e)=>presenceTimer.Start();FormClosed+=(s,e)=>presenceTimer.Dispose();Shown+=async(s,e)=>await Load();FormClosing+=async(s,e)=>await CloseApplication(e);} // main window
+            timer.Interval=500;timer.Tick+=async(s,e)=>await Tick();KeyDown+=OnFormKeyDown;var presenceTimer=new System.Windows.Forms.Timer{Interval=30000};presenceTimer.Tick+=OnHeartbeatTick;Shown+=(s,e)=>presenceTimer.Start();FormClosed+=(s,e)=>presenceTimer.Dispose();Shown+=(s,e)=>Startup();FormClosing+=MainFormClosing;} // main window
     }
 }

@@ -47,85 +47,6 @@ namespace MelmeVex
             UpdateLicenseFooter();
         }
 
-        private async void RefreshLicense()
-        {
-            var status = await license.ServerStatus();
-            // Both a revoked licence and an unreachable server lock the app; any other status
-            // leaves it running.
-            if (status == "revoked" || status == "offline")
-            {
-                this.status.Text = UiLanguage.Text("license-locked", "Hozzáférés lezárva");
-                UpdateLicenseFooter();
-                using (var gate = new LicenseGateDialog(Background, Card, Accent))
-                {
-                    // The gate offers only two ways on: the licence window, or closing the main
-                    // form.
-                    if (gate.ShowDialog(this) == DialogResult.OK)
-                    {
-                        LicenseWindow();
-                    }
-                    else
-                    {
-                        Close();
-                    }
-                }
-            }
-        }
-
-        private async Task Tick()
-        {
-            if (engine == null) { return; }
-            double current = engine.Time;
-            long length = engine.Length;
-            // A pending seek is a target time in milliseconds, retried each tick while the media
-            // reports a length, for up to 8000 ms measured against Environment.TickCount; the
-            // early return keeps the slider from jumping back to the old position while the seek
-            // is still landing.
-            if (pendingSeek > 0 && engine.Seekable && length > 0 && Environment.TickCount < pendingSeek + 8000)
-            {
-                // The target is turned into a fraction of the length and capped at 0.9999 so it
-                // never lands on the very end; for example 30000 of 120000 gives 0.25.
-                engine.SeekFraction(Math.Max(0f, Math.Min(0.9999f, (float)pendingSeek / length)));
-                return;
-            }
-            // While the user drags, the slider is left alone so the tick does not fight the mouse.
-            if (fullWindow != null && !dragging)
-            {
-                // Maximum is kept at least 1 so an unknown or zero length still gives the slider a
-                // valid range.
-                fullSeek.Maximum = Math.Max(1, (int)length);
-                fullSeek.Enabled = engine.Seekable;
-                // The value is clamped into the range because the reported time can exceed the
-                // length or be negative, which would make setting Value throw.
-                fullSeek.Value = Math.Max(0, Math.Min((int)length, (int)current));
-                fullTime.Text = Format(current) + (engine.Seekable ? " / " + Format(length) : "");
-            }
-            var node = this.current as MediaNode;
-            // Only local media nodes are checked on disk; other items always count as available.
-            bool stillAvailable = node == null || await LocalMedia.Exists(node.Path);
-            // When a local file disappears, playback stops and every view that references it is
-            // cleared, so nothing keeps pointing at a missing path.
-            if (!stillAvailable)
-            {
-                engine.Stop();
-                tiles.Controls.Clear();
-                status.Text = UiLanguage.Text("media-gone", "A fájl mozgott vagy törlődött — a tartalom eltávolítva. Állítsd vissza, vagy válassz új mappát.");
-                BuildCategories("");
-                this.current = null;
-                detail = null;
-                poster.Image = null;
-                return;
-            }
-            if (!dragging)
-            {
-                seek.Maximum = Math.Max(1, (int)length);
-                // Live streams never get an enabled slider, even if the engine reports them as
-                // seekable.
-                seek.Enabled = engine.Seekable && kind != "live";
-                seek.Value = Math.Max(0, Math.Min((int)length, (int)current));
-                if (time != null) { time.Text = Format(current) + (engine.Seekable && length > 0 ? " / " + Format(length) : ""); }
-            }
-        }
 
         private void Favorite()
         {
@@ -176,7 +97,7 @@ namespace MelmeVex
             // later.
             if (schedule.Count == 0)
             {
-                if (item != null && item.Kind == "live") { LoadEpg(item); }
+                if (item != null && item.Kind == "live") { ShowEpg(item); }
                 MessageBox.Show(this, "Műsoradatok frissítése…");
                 return;
             }
@@ -243,12 +164,12 @@ namespace MelmeVex
             buttons.Controls.Add(B("⏮ Epizód", async () =>
             {
                 var previous = await Neighbour(kind, current, -1);
-                if (previous != null) { ShowDetail(previous); Play(); }
+                if (previous != null) { ShowDetail(previous); await Play(previous, parentSeries, false); }
             }));
             buttons.Controls.Add(B("Epizód ⏭", async () =>
             {
                 var next = await Neighbour(kind, current, 1);
-                if (next != null) { ShowDetail(next); Play(); }
+                if (next != null) { ShowDetail(next); await Play(next, parentSeries, false); }
             }));
             buttons.Controls.Add(B("Hang", () => Tracks(false)));
             buttons.Controls.Add(B("Felirat", () => Tracks(true)));
@@ -274,12 +195,12 @@ namespace MelmeVex
                 if (e.KeyCode == Keys.PageDown)
                 {
                     var next = await Neighbour(kind, current, 1);
-                    if (next != null) { ShowDetail(next); if (kind != "live") { Play(); } }
+                    if (next != null) { ShowDetail(next); if (kind != "live") { await Play(next, parentSeries, false); } }
                 }
                 if (e.KeyCode == Keys.PageUp)
                 {
                     var previous = await Neighbour(kind, current, -1);
-                    if (previous != null) { ShowDetail(previous); if (kind != "live") { Play(); } }
+                    if (previous != null) { ShowDetail(previous); if (kind != "live") { await Play(previous, parentSeries, false); } }
                 }
                 // Every key is swallowed so no key reaches the controls behind it.
                 e.SuppressKeyPress = true;
@@ -366,7 +287,7 @@ namespace MelmeVex
                 var reconnect = new CheckBox { Text = "Automatikus újracsatlakozás", Width = 350, Checked = saved.AutoReconnect };
                 panel.Controls.Add(reconnect);
                 panel.Controls.Add(B("Inaktivitási időzítő", () => { dialog.Close(); IdleSettings(); }));
-                panel.Controls.Add(B("Frissítés ellenőrzése", () => { dialog.Close(); CheckAppUpdate(true); }));
+                panel.Controls.Add(B("Frissítés ellenőrzése", () => { dialog.Close(); ScheduleUpdateCheck(true); }));
                 panel.Controls.Add(B("Mentés", () =>
                 {
                     saved.Language = UiLanguage.Codes[language.SelectedIndex];
@@ -401,7 +322,7 @@ namespace MelmeVex
         public async Task PlaybackSmoke(string path)
         {
             // The path becomes a file URL with forward slashes and escaped spaces.
-            engine.Open(new Item { Id = path, Name = "Smoke", Url = "file:///" + path.Replace("\\", "/").Replace(" ", "%20") });
+            await engine.Play(new Item { Id = path, Name = "Smoke", Url = "file:///" + path.Replace("\\", "/").Replace(" ", "%20") }.Url);
             // The delay gives the engine time to parse the file before its length is read.
             await Task.Delay(1300);
             long duration = engine.Length;
@@ -412,23 +333,6 @@ namespace MelmeVex
             Application.Exit();
         }
 
-        public async Task MediaSmoke(string path)
-        {
-            var node = new MediaNode(path);
-            if (node.Kind == "movie") { movie_Click(null, EventArgs.Empty); }
-            else { shortmovie_Click(null, EventArgs.Empty); }
-            await Task.Delay(1800);
-            if (tiles.Controls.Count == 0) { throw new InvalidOperationException("Media node did not arrive."); }
-            // The first tile is assumed to be a Card, so any other control there makes the cast
-            // throw.
-            var card = (Card)tiles.Controls[0];
-            await card.PlayNow();
-            await Task.Delay(1300);
-            if (engine.Length <= 0) { throw new InvalidOperationException("Media node did not play."); }
-            for (int i = 0; i < 5; i++) { engine.SeekFraction((i + 1) / 6f); await Task.Delay(900); }
-            engine.Stop();
-            Application.Exit();
-        }
 
         public void LoadCatalogueDemo()
         {

@@ -154,7 +154,7 @@ namespace MelmeVex
    {
     status.Text="A távoli lista nem tölthető be; a korábbi lista megmaradt.";
     if(revision!=null)
-     AckFailure(revision.Value);
+     AckWebRevision(revision.Value);
     // Rethrown so callers see the failure. RemoteImport swallows it, while RemotePoll shows the
     // message in the status bar.
     throw;
@@ -168,30 +168,7 @@ namespace MelmeVex
     loading=false;
    }
   }
-  async void RemotePoll()
-  {
-   // Polling is skipped while a manual import dialog is open, during tests, or when a password is
-   // set, so two imports cannot overlap.
-   if(!saved.PollRemote||loading||closing||remoteDialog||testing||saved.HasPassword)
-    return;
-   try
-   {
-    Dictionary<string,object>payload=await RemoteTransport.PollAsync(license,tvId,lifetime.Token);
-    if(payload==null)
-     return;
-    long revision=Convert.ToInt64(payload["r"]);
-    // Only revisions newer than the last applied one are imported, so a repeated poll answer does
-    // nothing.
-    if(revision<=saved.WebRevision)
-     return;
-    await ImportRemote(payload,revision);
-   }
-   catch(Exception ex)
-   {
-    status.Text="Távoliweb frissítés hiba: "+ex.Message;
-   }
-  }
-  async Task RunIdleTest(string path)
+  public async Task IdleSmoke(string path)
   {
    string result=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"idle-smoke.txt");
    try
@@ -235,7 +212,7 @@ namespace MelmeVex
     Close();
    }
   }
-  async Task RunLocalMediaTest(string path)
+  public async Task RunLocalMediaTest(string path)
   {
    try
    {

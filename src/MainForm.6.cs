@@ -10,23 +10,20 @@ namespace MelmeVex
 {
     public sealed partial class MainForm : Form
     {
-        sealed partial class MenuHandler
-        {
             /// <summary>
             /// Menu entries are matched on their Hungarian display text, so renaming a menu label
             /// changes which branch runs. Any label not matched here falls through to the live
             /// channel list.
             /// </summary>
-            internal async void OnClick(object sender, EventArgs e)
+            async void Section(string target)
             {
                 {
                     if (target == "Beállítások")
-                    outer.form.SettingsDialog(); else
-                    if (target == "Médialejátszó") await outer.form.OpenLocalMedia(false);
-                    else await outer.form.Switch(target == "Filmek" ? "movie" : target == "Sorozatok" ? "series" : "live"); 
+                    SettingsDialog(); else
+                    if (target == "Médialejátszó") await OpenLocal(false);
+                    else await Switch(target == "Filmek" ? "movie" : target == "Sorozatok" ? "series" : "live"); 
                 }
             }
-        };
 
         async void OnImportClick(object sender, EventArgs e)
         {
@@ -35,7 +32,7 @@ namespace MelmeVex
 
         async void OnRemoteUploadClick(object sender, EventArgs e)
         {
-            await RemoteUpload();
+            await RemoteImport();
         }
 
         async void OnImportFileClick(object sender, EventArgs e)
@@ -45,7 +42,7 @@ namespace MelmeVex
 
         async void OnReloadClick(object sender, EventArgs e)
         {
-            await Reload();
+            await RefreshLists();
         }
 
         /// <summary>
@@ -101,17 +98,17 @@ namespace MelmeVex
         async void OnOpenDetailClick(object sender, EventArgs e)
         {
             if (detail != null)
-                await Open(detail);
+                await SelectEpisodesAsync(detail);
         }
 
         async void OnPreviousEpisodeClick(object sender, EventArgs e)
         {
-            await ChangeEpisode(-1);
+            await PlayEpisode(-1);
         }
 
         async void OnNextEpisodeClick(object sender, EventArgs e)
         {
-            await ChangeEpisode(1);
+            await PlayEpisode(1);
         }
 
         async void OnTimerTick(object sender, EventArgs e)
@@ -140,7 +137,7 @@ namespace MelmeVex
             // Elsewhere the keys keep their default behaviour.
             if (fullMode && current != null && current.Kind == "live" && (e.KeyCode == Keys.Prior || e.KeyCode == Keys.Next))
             {
-                await ChangeChannel(e.KeyCode == Keys.Prior ? -1 : 1);
+                await Channel(e.KeyCode == Keys.Prior ? -1 : 1);
                 e.Handled = true;
             }
         }

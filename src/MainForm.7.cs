@@ -27,7 +27,7 @@ if(this.fullWindow!=null) { this.fullWindow.FormClosing-=this.FullClosing; this.
 this.Enabled=false;
 // Destroy runs off the UI thread so the window stays responsive while the engine shuts down; the
 // form is disabled first so no input reaches a half-torn-down player.
-if(this.engine!=null)await Task.Run(()=>this.engine.Destroy());
+if(this.engine!=null)await Task.Run(()=>this.engine.Dispose());
 this.engine=null;
 if(this.provider!=null)this.provider.Dispose();
 this.artworkHttp.Dispose();
@@ -97,6 +97,7 @@ if(target!=this.kind)
 }
 this.kind=target;
 this.group="Összes";this.search.Text="";this.page=0;this.heading.Text=this.kind=="movie"?"Filmek":this.kind=="series"?"Sorozatok":this.kind=="local"?"Médialejátszó":"Élő TV";
+foreach(var nav in this.navigationButtons)nav.Value.Active=nav.Key==this.heading.Text;
 // Catalogues are loaded lazily, once per section, and only when a provider exists; local media
 // never goes through the provider.
 if(this.kind!="local"&&this.provider!=null&&!this.library.ContainsKey(this.kind))
@@ -113,7 +114,7 @@ if(this.kind!="live"&&this.visible.Count>0)this.ShowDetail(this.visible[0]);
 private async Task RefreshLists()
 {
 // With no provider yet, refreshing falls back to adding a playlist.
-if(this.kind=="local")await this.OpenLocalMedia(false);else if(this.provider==null)await this.Import();else if(!this.loading)
+if(this.kind=="local")await this.OpenLocal(false);else if(this.provider==null)await this.Import();else if(!this.loading)
 {
     // Refresh every catalogue already cached plus the current one and live, each only once,
     // leaving out local.

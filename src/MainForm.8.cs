@@ -43,8 +43,8 @@ namespace MelmeVex {
             tile.Click += (s, e) => select();
             picture.Click += (s, e) => select();
             title.Click += (s, e) => select();
-            tile.DoubleClick += async (s, e) => { await Open(chosen); };
-            tile.KeyDown += async (s, e) => { if (e.KeyCode == Keys.Return) { e.Handled = true; await Open(chosen); } };
+            tile.DoubleClick += async (s, e) => { await SelectEpisodesAsync(chosen); };
+            tile.KeyDown += async (s, e) => { if (e.KeyCode == Keys.Return) { e.Handled = true; await SelectEpisodesAsync(chosen); } };
         }
         private async void LoadArtwork(PictureBox target, string url, int token) {
             bool acquired=false;

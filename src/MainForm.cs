@@ -161,7 +161,7 @@ namespace MelmeVex {
             status.Text = (films ? "8 film" : "12 csatorna") + "  ·  Összes"; channels.Invalidate();
         }
         public async Task LocalMediaSmoke(string path) {
-            await PlayLocal(new Item { Id = "smoke", Name = Path.GetFileName(path), Url = path, Kind = "movie" });
+            await Play(new Item { Id = "smoke", Name = Path.GetFileName(path), Url = path, Kind = "movie" }, null, false);
             await Task.Delay(2000);
             // Captures the whole form two seconds after playback starts, then closes it.
             using (Bitmap bitmap = new Bitmap(Width, Height)) {
@@ -176,7 +176,7 @@ namespace MelmeVex {
             {
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 string item = dialog.FileName;
-                if (IsMediaFolder(item))
+                if (Directory.Exists(item))
                 {
                     using (MediaBrowserDialog browser = new MediaBrowserDialog(item, Background, Card, Accent, network))
                         if (browser.ShowDialog(this) != DialogResult.OK) return;
@@ -184,7 +184,7 @@ namespace MelmeVex {
                     // here whatever the dialog returns.
                     return;
                 }
-                InitialOpen(item);
+                await Play(LocalMedia.Item(item), null, false);
             }
         }
         private void StartPlaybackChrome() {
@@ -215,160 +215,6 @@ namespace MelmeVex {
         private void UpdateLicenseFooter() {
             // An empty code is shown as a dash.
             licenseFooter.Text = "Aktiválási kód: " + (license.Code.Length == 0 ? "—" : license.Code) + " · " + license.Description;
-        }
-        private async Task RemoteUpload() {
-            remoteDialog = true; Stop();
-            using (Form progress = new Form { Text = "Távvezérlő", Size = new Size(520, 180), FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.CenterScreen, BackColor = Background, ForeColor = Color.White })
-            using (ProgressBar bar = new ProgressBar { Left = 32, Top = 96, Width = 440, Height = 18, Style = ProgressBarStyle.Marquee, MarqueeAnimationSpeed = 30 })
-            using (Label text = new Label { Left = 32, Top = 46, Width = 440, Height = 34, Text = "A beállítások feltöltése folyamatban…" })
-            using (CancellationTokenSource cancel = new CancellationTokenSource()) {
-                // Closing the progress window cancels discovery and upload through the shared
-                // token.
-                progress.Controls.Add(text); progress.Controls.Add(bar); progress.FormClosed += delegate { cancel.Cancel(); };
-                // The progress window runs its own modal loop on a pool thread. The 80 ms delay
-                // gives it time to become visible before it is used as the owner of the remote
-                // dialog.
-                Task shown = Task.Run(() => { try { progress.ShowDialog(this); } catch { } }); await Task.Delay(80);
-                string error = "";
-                using (RemoteForm dialog = new RemoteForm(this, library["favorite"].Count, library["live"].Count, library["movie"].Count, library["series"].Count))
-                {
-                    // If the progress window is already gone, the remote dialog is skipped and
-                    // nothing is uploaded.
-                    remoteDialog = progress.Visible;
-                    bool approved = remoteDialog && dialog.ShowDialog(progress) == DialogResult.OK;
-                    remoteDialog = false;
-                    if (approved) {
-                        try { using (Discovery found = await Discovery.FindAsync(dialog.Pin, cancel.Token)) await new VibeSyncClient().UploadAsync(found, dialog.Upload, dialog.Pin, cancel.Token); }
-                        catch (Exception exception) { error = exception is OperationCanceledException ? "" : exception.Message; }
-                    }
-                }
-                if (progress.Visible) progress.Close(); await shown;
-                if (error.Length > 0) MessageBox.Show(this, "A feltöltés nem sikerült: " + error, "Távvezérlő");
-            }
-        }
-        private async Task ImportRemote(Dictionary<string, object> payload, long? revision) {
-            // MaxJsonLength counts characters. A payload over 81920 throws here, before the config
-            // file is overwritten.
-            string json = new JavaScriptSerializer { MaxJsonLength = 81920 }.Serialize(payload);
-            // The file is written before parsing. If Fill fails, the catch below resets the
-            // default config path to an empty configuration.
-            File.WriteAllText(saved.ConfigPath, json, Encoding.UTF8);
-            try {
-                Fill(saved.Parse(json));
-                // The revision is acknowledged only after the settings were applied. A failed
-                // apply is acknowledged separately through AckFailure.
-                if (revision.HasValue) { await new VibeSyncClient().AcknowledgeAsync(provider.Server, revision.Value, saved.DeviceId, CancellationToken.None); Telemetry.Info("Új parancs érkezett: lejátszási lista, kategóriák, sorrend, böngészési mód, keresés és verzió frissítve."); }
-                else Telemetry.Info("Lejátszási lista és beállítások frissítve.");
-                // Invoke is used because this may continue on a thread other than the UI thread.
-                this.Invoke((MethodInvoker)delegate { MessageBox.Show(this, "A beállítások frissültek.", Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information); });
-            } catch (Exception error) {
-                Telemetry.Error("A frissítés nem alkalmazható: " + error.Message, error);
-                if (revision.HasValue) AckFailure(revision.Value);
-                else if (string.Equals(saved.ConfigPath, Default.ConfigPath, StringComparison.OrdinalIgnoreCase)) { Fill(Saved.Empty); saved.Parse("{\"server\":\"\",\"portal\":\"\",\"mac\":\"\",\"username\":\"\",\"password\":\"\",\"m3uUrl\":\"\",\"xmltvUrl\":\"\",\"timeshiftHours\":0,\"lastKind\":\"live\",\"lastGroup\":\"Összes\",\"lastIndex\":0}"); }
-                this.Invoke((MethodInvoker)delegate { MessageBox.Show(this, "A frissítés nem alkalmazható: " + error.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning); });
-            }
-        }
-        /// <summary>
-        /// Fire-and-forget; any acknowledgement error is swallowed so the import failure path
-        /// cannot throw again.
-        /// </summary>
-        private async void AckFailure(long revision) { try { await new VibeSyncClient().AcknowledgeAsync(provider.Server, revision, saved.DeviceId, CancellationToken.None); } catch { } }
-        private async void SyncWebPlaylist() {
-            // Skips silently while another sync, the remote dialog or a load is running, or when
-            // no device id exists yet.
-            if (webSyncBusy || remoteDialog || loading || saved.DeviceId.Length == 0) return;
-            webSyncBusy = true;
-            try {
-                await new VibeSyncClient().PullAsync(saved.DeviceId, true, CancellationToken.None, "Közvetlen webes lista");
-                lastWebSync = DateTime.Now;
-            } catch (Exception error) { Telemetry.Info("Webes frissítés kihagyva: " + error.Message); }
-            finally { webSyncBusy = false; }
-        }
-        private async void CheckAppUpdate(bool manual = false)
-        {
-            // Automatic checks run at most once per 12 hours. The attempt time is set before any
-            // await, so a failed check also waits the full interval, while a manual check bypasses
-            // it.
-            if (updateBusy || remoteDialog || closing || (!manual && testing) || (!manual && (DateTime.Now - lastUpdateAttempt).TotalHours < 12)) return; updateBusy = true; lastUpdateAttempt = DateTime.Now;
-            try
-            {
-                Dictionary<string, object> info; string dir = Path.Combine(app, "Update");
-                // Reuses the saved release description instead of asking the server, but only once
-                // the retry time has passed and the Update folder passes UpdateFile.IsSafe for the
-                // saved version.
-                if (DateTime.Now >= saved.UpdateRetryAt && Directory.Exists(dir) && UpdateFile.IsSafe(dir, saved.UpdateVersion))
-                {
-                    info = new Dictionary<string, object> { { "version", saved.UpdateVersion }, { "releaseUrl", saved.UpdateRelease }, { "downloads", new[] { new Dictionary<string, object> { { "name", "MelmeVex.Setup.exe" }, { "url", saved.UpdateUrl }, { "sha256", saved.UpdateSha } } } } };
-                }
-                else info = await new VibeSyncClient().CheckAppUpdateAsync();
-                // Drops build metadata after '+', e.g. "2.3.1+abc" becomes "2.3.1" before the
-                // version comparison.
-                string current = System.Windows.Forms.Application.ProductVersion.Split('+')[0];
-                if (new VibeSyncClient().UpdateAvailable(current, info)) {
-                    Dictionary<string, object> download = ((object[])info["downloads"]).Cast<Dictionary<string, object>>().First(item => item["name"].ToString() == "MelmeVex.Setup.exe");
-                    string installer = System.IO.Path.Combine(app, "Update", "MelmeVex.Setup.exe");
-                    if (System.IO.File.Exists(installer))
-                        try { using (FileStream read = new FileStream(installer, FileMode.Open, FileAccess.Read, FileShare.Read)) using (SHA256 hash = SHA256.Create()) { string actual = Convert.ToBase64String(hash.ComputeHash(read)).Replace('+', '-').Replace('/', '_').TrimEnd('='); if (!string.Equals(actual, download["sha256"].ToString(), StringComparison.Ordinal)) System.IO.File.Delete(installer); } } catch { System.IO.File.Delete(installer); }
-                    using (VersionDialog dialog = new VersionDialog(this, info, current)) {
-                        if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                        using (CancellationTokenSource cancel = new CancellationTokenSource()) {
-                            // Keeps the closing flag as it was, so it can be restored if the
-                            // install is abandoned.
-                            Form visibleProgress = null; Label visibleText = null; ProgressBar visibleBar = null; bool previousIdle = closing;
-                            Action<bool, string> setWork = (done, label) => {
-                                if (!done) {
-                                    if (visibleProgress != null) return;
-                                    visibleProgress = new Form { Text = "GyorsPlayer frissítés", Size = new Size(540, 180), FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.CenterScreen, BackColor = Background, ForeColor = Color.White };
-                                    visibleText = new Label { Left = 28, Top = 38, Width = 484, Height = 34 }; visibleBar = new ProgressBar { Left = 28, Top = 96, Width = 484, Height = 18, Style = ProgressBarStyle.Marquee, MarqueeAnimationSpeed = 28 };
-                                    visibleProgress.Controls.Add(visibleText); visibleProgress.Controls.Add(visibleBar);
-                                    visibleProgress.FormClosed += (s, e) => { try { idleFilter.RecordManualActivity(); } catch { } cancel.Cancel(); };
-                                    Task shown = Task.Run(() => { try { visibleProgress.ShowDialog(this); } catch { } });
-                                }
-                                // If the progress window has been closed, closing goes back to its
-                                // earlier value. The check below then treats the install as
-                                // cancelled.
-                                if (!this.IsDisposed && visibleText != null) { visibleText.Text = label + "…"; visibleBar.Style = done ? ProgressBarStyle.Continuous : ProgressBarStyle.Marquee; if (!visibleProgress.Visible) closing = previousIdle; }
-                            };
-                            string error = "";
-                            try {
-                                // Setting closing suppresses the idle countdown and the other
-                                // closing guards while the installer is fetched and started.
-                                closing = true; if (fullMode) ExitFull(true);
-                                string setup = File.Exists(installer) ? installer : await DownloadUpdate(info, cancel.Token, (read, total, label) => this.BeginInvoke((MethodInvoker)delegate { setWork(read >= total, label); }));
-                                // Pushes the next reuse of the cached release out by one day.
-                                saved.UpdateRetryAt = DateTime.Now.AddDays(1); Save();
-                                // Reached when the user closed the progress window during the
-                                // download: only a log line is written and the app keeps running.
-                                if (!closing) { if (visibleProgress != null) visibleProgress.Close(); M3U.Write(Path.Combine(app, "melmevex.log"), "FRISS VERZIÓ TELEPÍTÉSE INDUL; AKTÍV LEJÁTSZÓ: " + (this.current == null ? "nincs" : this.current.Name)); return; }
-                                M3U.Write(Path.Combine(app, "melmevex.log"), "FRISS VERZIÓ TELEPÍTÉSE; AKTÍV LEJÁTSZÓ: " + (this.current == null ? "nincs" : this.current.Name));
-                                VersionDialog.Start(setup, dir);
-                                if (visibleText != null) setWork(true, "Frissítés telepítése");
-                                Application.Exit();
-                            }
-                            catch (Exception exception) { error = exception is OperationCanceledException ? "" : exception.Message; }
-                            if (error.Length > 0) { closing = previousIdle; if (visibleProgress != null) visibleProgress.Close(); MessageBox.Show(this, error, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-                        }
-                    }
-                }
-                else if (manual) MessageBox.Show(this, "Nincs elérhető új " + Application.ProductName + " verzió.", Application.ProductName);
-            }
-            catch (Exception error) { Telemetry.Info("Alkalmazásfrissítés kihagyva: " + error.Message); if (manual) MessageBox.Show(this, "A frissítés ellenőrzése nem sikerült: " + error.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
-            finally { updateBusy = false; }
-        }
-        internal static async Task<string> DownloadUpdate(Dictionary<string, object> release, CancellationToken cancel, Action<int, int, string> progress = null)
-        {
-            string version = release["version"].ToString(), dir = Path.Combine(app, "Update"), pending = Path.Combine(dir, "pending");
-            // Leftovers in the pending folder are removed first, because each file below is opened
-            // with CreateNew, which fails if the file already exists.
-            CreateFolder(dir, Default.Current!=null && !string.Equals(Default.SecondarySourceDirectory, Default.CurrentDirectory, StringComparison.OrdinalIgnoreCase) ? "update-secondary.cs" : "update.cs"); if (Directory.Exists(pending)) Directory.Delete(pending, true); Directory.CreateDirectory(pending);
-            bool completed = false; try { foreach (Dictionary<string, object> item in (object[])release["downloads"])
-            { string name = item["name"].ToString(), url = item["url"].ToString(); long total = Convert.ToInt64(item["size"]), done = 0;
-                using (HttpClient http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) }) using (SHA256 hash = SHA256.Create()) using (HttpResponseMessage response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancel))
-                { response.EnsureSuccessStatusCode(); using (Stream input = await response.Content.ReadAsStreamAsync()) using (FileStream output = new FileStream(Path.Combine(pending, name), FileMode.CreateNew, FileAccess.Write, FileShare.None)) { byte[] buffer = new byte[65536]; int read; while ((read = await input.ReadAsync(buffer, 0, buffer.Length, cancel)) > 0) { cancel.ThrowIfCancellationRequested(); hash.TransformBlock(buffer, 0, read, null, 0); await output.WriteAsync(buffer, 0, read, cancel); done += read; if (progress != null && total > 0) progress((int)Math.Min(100, done * 100L / total), 100, "Letöltve: " + name + " (" + VersionDialog.Size(done) + "/" + VersionDialog.Size(total) + ")"); } hash.TransformFinalBlock(new byte[0], 0, 0); string actual = Convert.ToBase64String(hash.Hash).Replace('+', '-').Replace('/', '_').TrimEnd('='); if (!string.Equals(actual, item["sha256"].ToString(), StringComparison.Ordinal)) throw new InvalidOperationException("A letöltött csomag ellenőrzése nem sikerült."); }
-            } }
-            // version.txt is written before promotion. Setting completed keeps the finally block
-            // from deleting the folder that was just promoted.
-            File.WriteAllText(Path.Combine(pending, "version.txt"), version); UpdateFile.Promote(dir); completed = true; return Path.Combine(dir, "MelmeVex.Setup.exe"); } finally { if (!completed && Directory.Exists(pending)) Directory.Delete(pending, true); }
         }
         public void LocalBrowserSmoke(string path)
         {

@@ -30,8 +30,8 @@ namespace MelmeVex
                 // Smoke modes that take a path read it from args[1], so the flag must come first
                 // and the path second; with the path missing, args[1] throws inside the Shown
                 // handler, after the startup try block has already returned.
-                if (args.Contains("--playback-smoke")) form.Shown += async (s, e) => await form.PlaybackSmoke(args[1]);
-                if (args.Contains("--media-smoke")) form.Shown += async (s, e) => await form.MediaSmoke(args[1]);
+                if (args.Contains("--playback-smoke")) form.Shown += async (s, e) => await form.TestPlayback(args[1]);
+                if (args.Contains("--media-smoke")) form.Shown += async (s, e) => await form.LocalMediaSmoke(args[1]);
                 if (args.Contains("--smoke") || args.Contains("--catalogue-smoke")) form.Shown += (s, e) =>
                 {
                     form.LoadDemo(new List<Item> { new Item { Id = "1", Name = "Tesztcsatorna", Group = "Magyar TV" }, new Item { Id = "2", Name = "Második csatorna", Group = "Sport" } });
@@ -62,7 +62,7 @@ namespace MelmeVex
                         capture.Start();
                     };
                 }
-                if (args.Contains("--local-media-smoke")) { form.Opacity = 0; form.ShowInTaskbar = false; form.Shown += async (sender, e) => await form.LocalMediaSmoke(args[1]); }
+                if (args.Contains("--local-media-smoke")) { form.Opacity = 0; form.ShowInTaskbar = false; form.Shown += async (sender, e) => await form.RunLocalMediaTest(args[1]); }
                 if (args.Contains("--local-browser-smoke")) { form.Opacity = 0; form.ShowInTaskbar = false; form.Shown += (sender, e) => form.LocalBrowserSmoke(args[1]); }
                 if (args.Contains("--idle-smoke")) { form.Opacity = 0; form.ShowInTaskbar = false; form.Shown += async (s, e) => await form.IdleSmoke(args[1]); }
                 Application.Run(form);

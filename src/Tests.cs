@@ -91,7 +91,7 @@ namespace MelmeVex {
                 Check(IdleClock.Remaining(0, 0, 14) == 50400000 && IdleClock.Hours(15) == 4, "Fourteen-hour limit and invalid settings");
                 // One millisecond shows as 00:01 because the display rounds up to whole seconds.
                 Check(IdleClock.Display(300000) == "05:00" && IdleClock.Display(1) == "00:01", "Visible countdown rounds up");
-                Provider web = Provider.FromAddress("http://localhost:8000/get.php?username=demo&password=a%26b&type=m3u", "", "");
+                Saved web = Provider.FromAddress("http://localhost:8000/get.php?username=demo&password=a%26b&type=m3u", "", "");
                 // %26 in the query must decode to &, and the address keeps only the scheme, host
                 // and port.
                 Check(web.Xtream && web.User == "demo" && web.Password == "a&b" && web.Address == "http://localhost:8000", "get.php converts to Xtream and decodes password");
@@ -179,8 +179,11 @@ namespace MelmeVex {
                     Item nested = LocalMedia.Item(Path.Combine(mediaDirectory, "Folder", localFiles[0] ));
                     Check(decoded.Kind == "local" && new Uri(decoded.Url).LocalPath == Path.Combine(mediaDirectory, localFiles[0]), "Unicode, spaces and # survive local file URI roundtrip");
                     Check(decoded.Key != nested.Key, "Same filenames in different folders have separate resume keys");
+                    // UNC paths exist only where the separator is a backslash (not under Mono on Linux).
+                    if (Path.DirectorySeparatorChar == '\\') {
                     Item network = LocalMedia.Item(@"\\NAS\Filmek\Film #1 é.mkv");
                     Check(new Uri(network.Url).IsUnc && new Uri(network.Url).Host.Equals("nas", StringComparison.OrdinalIgnoreCase), "Windows network share creates a file URI");
+                    }
                     bool missingRejected = false;
                     try { LocalMedia.Browse(Path.Combine(mediaDirectory, "unplugged")); } catch (IOException) { missingRejected = true; }
                     Check(missingRejected, "Unavailable media folder reports an error");
