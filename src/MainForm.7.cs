@@ -31,6 +31,8 @@ if(this.engine!=null)await Task.Run(()=>this.engine.Dispose());
 this.engine=null;
 if(this.provider!=null)this.provider.Dispose();
 this.artworkHttp.Dispose();
+// Mono ignores Close on a disabled form; the engine is gone, so input can be let in again.
+this.Enabled=true;
 this.Close();
 }
 
