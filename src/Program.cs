@@ -20,6 +20,7 @@ namespace MelmeVex
             {
                 if (args.Contains("--self-test")) return Tests.Run();
             if (args.Contains("--next-episode-smoke")) return Tests.NextEpisodeSmoke();
+                if (args.Contains("--job-tests")) return MainForm.JobTests(args);
                 // Any of these flags starts the form in smoke mode; --monitor-smoke alone does
                 // not, so it only matters together with one of them.
                 bool smoke = args.Contains("--idle-smoke") || args.Contains("--local-browser-smoke") || args.Contains("--local-media-smoke") || args.Contains("--design-smoke") || args.Contains("--smoke") || args.Contains("--media-smoke") || args.Contains("--catalogue-smoke") || args.Contains("--playback-smoke");
