@@ -48,7 +48,12 @@ namespace MelmeVex
 
     public static class RemoteTransport
     {
-        public const string Root = "https://app-service.example";
+        /// <summary>
+        /// The service and the update download default to the product's servers; the appSettings
+        /// ServiceRoot and UpdateDownload of MelmeVex.exe.config point them elsewhere.
+        /// </summary>
+        public static readonly string Root = System.Configuration.ConfigurationManager.AppSettings["ServiceRoot"] ?? "https://app-service.example";
+        public static readonly string UpdateDownload = System.Configuration.ConfigurationManager.AppSettings["UpdateDownload"] ?? "https://updates.example/download/windows";
         public static async Task<Dictionary<string, object>> Call(string method, string path, CancellationToken cancel, string token = null, object body = null, string device = null, string secret = null)
         {
             // Redirects are not followed, so a 3xx response reaches EnsureSuccessStatusCode and

@@ -84,7 +84,7 @@ public sealed partial class MainForm : Form {
     string sha = Json.S(release, "sha256");
     // The release must name exactly this URL and a lowercase 64-digit hex SHA-256, otherwise
     // nothing is downloaded.
-    if (Json.S(release, "downloadUrl") != "https://updates.example/download/windows" ||
+    if (Json.S(release, "downloadUrl") != RemoteTransport.UpdateDownload ||
         !Regex.IsMatch(sha, "^[a-f0-9]{64}$"))
       throw new IOException("Invalid update");
     string dir = Path.Combine(Storage.DirectoryPath, "updates");
@@ -101,7 +101,7 @@ public sealed partial class MainForm : Form {
       using (HttpClient client = new HttpClient(handler)) {
         client.Timeout = TimeSpan.FromMinutes(5);
         using (HttpResponseMessage response = await client.GetAsync(
-            "https://updates.example/download/windows", HttpCompletionOption.ResponseHeadersRead, cancel)) {
+            RemoteTransport.UpdateDownload, HttpCompletionOption.ResponseHeadersRead, cancel)) {
           response.EnsureSuccessStatusCode();
           using (Stream input = await response.Content.ReadAsStreamAsync())
           using (FileStream output = File.Create(path)) {

@@ -12,18 +12,19 @@ namespace MelmeVex
     /// <summary>
     /// Job tests: each job runs through the main window as Program builds it for its test modes,
     /// by its own buttons, against the stand-ins in stubs/. Run as
-    /// MelmeVex.exe --job-tests PROVIDER-ADDRESS USER PASSWORD MEDIA-FOLDER; every case writes a
+    /// MelmeVex.exe --job-tests PROVIDER-ADDRESS USER PASSWORD MEDIA-FOLDER RELEASE-FOLDER, with the
+    /// service settings of MelmeVex.exe.config pointed at stubs/service.py; every case writes a
     /// PASS or FAIL line to job-tests.txt beside the exe.
     /// </summary>
     public sealed partial class MainForm
     {
         static readonly List<string> jobResults = new List<string>();
-        static string jobBase, jobUser, jobPassword, jobMedia;
+        static string jobBase, jobUser, jobPassword, jobMedia, jobRelease;
 
         internal static int JobTests(string[] args)
         {
             int at = Array.IndexOf(args, "--job-tests");
-            jobBase = args[at + 1]; jobUser = args[at + 2]; jobPassword = args[at + 3]; jobMedia = args[at + 4];
+            jobBase = args[at + 1]; jobUser = args[at + 2]; jobPassword = args[at + 3]; jobMedia = args[at + 4]; jobRelease = args[at + 5];
             var form = new MainForm(new Saved { Language = "hu" }, true);
             form.Shown += async (s, e) =>
             {
@@ -115,6 +116,28 @@ namespace MelmeVex
         }
 
         static void Press(Control control) { typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty }); }
+
+        static string MessageText(Form box) { return box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(box) as string ?? box.Text; }
+
+        /// <summary>
+        /// Opens "QR-kód", checks that the dialog shows the code and the link, and sends the form
+        /// fields from the phone's side through the upload page; null fields close the dialog.
+        /// </summary>
+        async Task<string> UploadByQr(Dictionary<string, string> fields)
+        {
+            string link = null, before = status.Text;
+            Answer(async dialog =>
+            {
+                var text = All(dialog).OfType<TextBox>().First();
+                await Until(() => text.Text.StartsWith(RemoteTransport.Root + "/pair/") && All(dialog).OfType<PictureBox>().First().Image != null, "QR code and link");
+                link = text.Text;
+                if (fields == null) { dialog.Close(); return; }
+                using (var http = new HttpClient()) (await http.PostAsync(link, new FormUrlEncodedContent(fields))).EnsureSuccessStatusCode();
+            });
+            Click(this, "QR-kód");
+            await Until(() => link != null && !loading && !remoteDialog && (fields == null || status.Text != before), "upload");
+            return link;
+        }
 
         static async Task<string> Download(string address)
         {
@@ -248,6 +271,56 @@ namespace MelmeVex
                     Answer(dialog => { rows = All(dialog).OfType<ListBox>().First().Items.Count; dialog.Close(); });
                     Click(this, "EPG");
                     Expect(rows == schedule.Count, "EPG dialog rows " + rows);
+                },
+                ["QR code upload replaces the list, for each kind"] = async () =>
+                {
+                    await UploadByQr(new Dictionary<string, string> { ["kind"] = "text", ["text"] = "#EXTM3U\n#EXTINF:-1 group-title=\"Telefon\",Feltöltött\n" + jobBase + "/live/" + jobUser + "/" + jobPassword + "/1.mp4\n" });
+                    Expect(status.Text == "Távoli lista betöltve • 1 elem" && Count("live") == 1 && saved.RemoteText.Contains("Feltöltött"), "text: " + status.Text);
+                    await UploadByQr(new Dictionary<string, string> { ["kind"] = "url", ["url"] = jobBase + "/playlist.m3u" });
+                    Expect(status.Text.StartsWith("Távoli lista betöltve") && Count("live") == 3 && saved.Address == jobBase + "/playlist.m3u" && !saved.Xtream, "url: " + status.Text);
+                    await UploadByQr(new Dictionary<string, string> { ["kind"] = "account", ["base"] = jobBase, ["user"] = jobUser, ["password"] = jobPassword });
+                    Expect(saved.Xtream && saved.Address == jobBase && Count("live") == 3 && channels.Items.Count == 3, "account: " + status.Text);
+                },
+                ["QR code: invalid text keeps the list, closing deletes the session"] = async () =>
+                {
+                    var kept = library["live"];
+                    await UploadByQr(new Dictionary<string, string> { ["kind"] = "text", ["text"] = "invalid" });
+                    Expect(status.Text == "A távoli lista nem tölthető be; a korábbi lista megmaradt." && library["live"] == kept && saved.Xtream, "invalid: " + status.Text);
+                    string link = await UploadByQr(null);
+                    using (var http = new HttpClient())
+                    {
+                        int code = 0;
+                        await Until(() => (code = (int)http.GetAsync(link).Result.StatusCode) == 404, "session deleted");
+                    }
+                },
+                ["update check: same version, newer one verified, wrong checksum refused"] = async () =>
+                {
+                    string setup = Path.Combine(jobRelease, "MelmeVex.Setup.exe"), updates = Path.Combine(Storage.DirectoryPath, "updates");
+                    File.WriteAllText(Path.Combine(jobRelease, "version.txt"), AppVersion.Current);
+                    File.WriteAllBytes(setup, Guid.NewGuid().ToByteArray());
+                    var other = new MainForm(new Saved { Language = "hu", UpdateChecked = DateTime.UtcNow.Ticks }, false);
+                    other.Show();
+                    try
+                    {
+                        string message = null;
+                        Answer(settings => { Answer(box => { message = MessageText(box); Click(box, "OK"); }); Click(settings, "Frissítés ellenőrzése"); });
+                        Click(other, "Beállítások");
+                        await Until(() => message != null, "same-version answer");
+                        Expect(message == "A legfrissebb MelmeVex van telepítve: " + AppVersion.Current, message);
+                        File.WriteAllText(Path.Combine(jobRelease, "version.txt"), "99.0.0");
+                        Answer(settings => { Answer(box => { message = MessageText(box); Click(box, "Yes"); }); Click(settings, "Frissítés ellenőrzése"); });
+                        Click(other, "Beállítások");
+                        await Until(() => Directory.Exists(updates) && Directory.GetFiles(updates).Length == 1 && !other.updateBusy, "verified download");
+                        Expect(message.StartsWith("Új MelmeVex 99.0.0 érhető el."), "offer: " + message);
+                        Expect(File.ReadAllBytes(Directory.GetFiles(updates)[0]).SequenceEqual(File.ReadAllBytes(setup)), "downloaded installer");
+                        Answer(settings => { Answer(box => { File.WriteAllBytes(setup, Guid.NewGuid().ToByteArray()); Click(box, "Yes"); }); Click(settings, "Frissítés ellenőrzése"); });
+                        other.status.Text = "";
+                        Click(other, "Beállítások");
+                        await Until(() => other.status.Text.Length > 0 && !other.updateBusy, "refused download");
+                        Expect(Directory.GetFiles(updates).Length == 1 && other.status.Text == "A frissítés most nem érhető el; a lejátszó tovább használható.", "wrong checksum: " + other.status.Text);
+                    }
+                    finally { other.Close(); }
+                    await Until(() => other.IsDisposed, "second window closed");
                 },
                 ["the saved playlist loads at the next start"] = async () =>
                 {
