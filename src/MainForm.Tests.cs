@@ -4,6 +4,8 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -14,11 +16,13 @@ namespace MelmeVex
     /// by its own buttons, against the stand-ins in stubs/. Run as
     /// MelmeVex.exe --job-tests PROVIDER-ADDRESS USER PASSWORD MEDIA-FOLDER RELEASE-FOLDER, with the
     /// service settings of MelmeVex.exe.config pointed at stubs/service.py; every case writes a
-    /// PASS or FAIL line to job-tests.txt beside the exe.
+    /// PASS or FAIL line to job-tests.txt beside the exe. MELMEVEX_JOBS, a pattern, picks cases by name.
     /// </summary>
     public sealed partial class MainForm
     {
         static readonly List<string> jobResults = new List<string>();
+        static readonly List<Timer> answers = new List<Timer>();
+        static string answerError;
         static string jobBase, jobUser, jobPassword, jobMedia, jobRelease;
 
         internal static int JobTests(string[] args)
@@ -28,7 +32,7 @@ namespace MelmeVex
             var form = new MainForm(new Saved { Language = "hu" }, true);
             form.Shown += async (s, e) =>
             {
-                foreach (var job in form.Jobs()) await form.Case(job.Key, job.Value);
+                foreach (var job in form.Jobs()) if (System.Text.RegularExpressions.Regex.IsMatch(job.Key, Environment.GetEnvironmentVariable("MELMEVEX_JOBS") ?? "")) await form.Case(job.Key, job.Value);
                 File.WriteAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "job-tests.txt"), jobResults);
                 form.Close();
             };
@@ -39,8 +43,9 @@ namespace MelmeVex
         async Task Case(string name, Func<Task> body)
         {
             string result;
-            try { await body(); result = "PASS " + name; }
-            catch (Exception error) { result = "FAIL " + name + ": " + error.Message.Replace("\n", " "); }
+            answerError = null;
+            try { await body(); result = answerError == null ? "PASS " + name : "FAIL " + name + ": " + answerError; }
+            catch (Exception error) { result = "FAIL " + name + ": " + error.Message.Replace("\n", " ") + (answerError == null ? "" : "; " + answerError) + " [playing " + (current == null ? "nothing" : current.Name) + ", state " + engine.State + "]"; }
             jobResults.Add(result);
             // For a look at each job: MELMEVEX_SHOTS names a folder for a screenshot per case.
             string shots = Environment.GetEnvironmentVariable("MELMEVEX_SHOTS");
@@ -54,8 +59,12 @@ namespace MelmeVex
                     screen.Save(Path.Combine(shots, jobResults.Count + ".png"));
                 }
             }
+            // A window a case waited for and never got is not answered in a later case.
+            foreach (var timer in answers.ToList()) timer.Dispose();
+            answers.Clear();
             foreach (var dialog in Application.OpenForms.Cast<Form>().Where(x => x != this).ToList()) dialog.Close();
             await Until(() => !loading, "idle after " + name);
+            search.Text = "";
         }
 
         static void Expect(bool value, string what) { if (!value) throw new Exception(what); }
@@ -72,16 +81,35 @@ namespace MelmeVex
         /// <summary>
         /// Answers the next window that opens (a dialog, message box or file dialog) with fill.
         /// </summary>
-        static void Answer(Action<Form> fill)
+        static void Answer(Func<Form, Task> fill)
         {
             var before = Application.OpenForms.Cast<Form>().ToList();
             var timer = new Timer { Interval = 150 };
-            timer.Tick += (s, e) =>
+            answers.Add(timer);
+            timer.Tick += async (s, e) =>
             {
                 var opened = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !before.Contains(x) && x.Visible);
                 if (opened == null) return;
+                answers.Remove(timer);
                 timer.Dispose();
-                fill(opened);
+                try { await fill(opened); }
+                catch (Exception error) { answerError = "answering " + opened.Text + ": " + error.Message; }
+            };
+            timer.Start();
+        }
+
+        static void Answer(Action<Form> fill) { Answer(form => { fill(form); return Task.FromResult(0); }); }
+
+        /// <summary>
+        /// Until the case ends, answers every resume question with the given button.
+        /// </summary>
+        static void KeepAnswering(string button)
+        {
+            var timer = new Timer { Interval = 150 };
+            answers.Add(timer);
+            timer.Tick += (s, e) =>
+            {
+                foreach (var box in Application.OpenForms.Cast<Form>().Where(x => x.Visible && x.GetType().Name == "MessageBoxForm" && MessageText(x).StartsWith("Folytatod innen")).ToList()) Click(box, button);
             };
             timer.Start();
         }
@@ -117,6 +145,34 @@ namespace MelmeVex
 
         static void Press(Control control) { typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty }); }
 
+        [DllImport("libvlc.dll", CallingConvention = CallingConvention.Cdecl)] static extern float libvlc_media_player_get_rate(IntPtr player);
+        [DllImport("libvlc.dll", CallingConvention = CallingConvention.Cdecl)] static extern int libvlc_audio_get_track(IntPtr player);
+        [DllImport("libvlc.dll", CallingConvention = CallingConvention.Cdecl)] static extern int libvlc_video_get_spu(IntPtr player);
+        IntPtr Player { get { return (IntPtr)typeof(Engine).GetField("player", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(engine); } }
+
+        /// <summary>
+        /// Delivers input as the control's own handler receives it.
+        /// </summary>
+        static void Raise(Control control, string handler, EventArgs e) { typeof(Control).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e }); }
+        static void Key(Control control, Keys key) { Raise(control, "OnKeyDown", new KeyEventArgs(key)); }
+
+        /// <summary>
+        /// Opens a folder in the media browser, then plays the file of that name.
+        /// </summary>
+        static Func<Form, Task> Browse(string folder, string file, Action<Form> check = null)
+        {
+            return async browser =>
+            {
+                if (check != null) check(browser);
+                var lists = All(browser).OfType<ListBox>().ToList();
+                All(browser).OfType<TextBox>().First().Text = folder;
+                Click(browser, "Megnyitás");
+                await Until(() => lists[1].Items.Cast<MediaNode>().Any(x => x.Name == file), "folder listing");
+                lists[1].SelectedItem = lists[1].Items.Cast<MediaNode>().First(x => x.Name == file);
+                Click(browser, "▶ Lejátszás");
+            };
+        }
+
         static string MessageText(Form box) { return box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(box) as string ?? box.Text; }
 
         /// <summary>
@@ -126,7 +182,7 @@ namespace MelmeVex
         async Task<string> UploadByQr(Dictionary<string, string> fields)
         {
             string link = null, before = status.Text;
-            Answer(async dialog =>
+            Answer(async (Form dialog) =>
             {
                 var text = All(dialog).OfType<TextBox>().First();
                 await Until(() => text.Text.StartsWith(RemoteTransport.Root + "/pair/") && All(dialog).OfType<PictureBox>().First().Image != null, "QR code and link");
@@ -137,6 +193,17 @@ namespace MelmeVex
             Click(this, "QR-kód");
             await Until(() => link != null && !loading && !remoteDialog && (fields == null || status.Text != before), "upload");
             return link;
+        }
+
+        /// <summary>
+        /// Clicks a tile and waits until the detail pane holds its item.
+        /// </summary>
+        async Task<Item> Choose(int index)
+        {
+            var item = visible[page * TilesPerPage + index];
+            Press(tiles.Controls[index]);
+            await Until(() => detail == item && !engine.Changing, "tile chosen");
+            return item;
         }
 
         static async Task<string> Download(string address)
@@ -234,7 +301,7 @@ namespace MelmeVex
                     categorySearch.Text = "";
                     categories.SelectedIndex = categories.Items.Cast<Category>().ToList().FindIndex(x => x.Name == "Kaland");
                     Expect(group == "Kaland" && visible.Count == 1 && tiles.Controls.Count == 1, "category filter");
-                    Press(tiles.Controls[0]);
+                    await Choose(0);
                     Click(this, "★");
                     Expect(categories.Items.Cast<Category>().First(x => x.Name == FavoritesGroup).Count == 1, "favourite counted");
                     categories.SelectedIndex = 1;
@@ -258,9 +325,9 @@ namespace MelmeVex
                     Click(this, "Filmek");
                     await Until(() => kind == "movie" && !loading, "films section");
                     search.Text = "partok";
-                    Press(tiles.Controls[0]);
+                    await Choose(0);
                     await Until(() => poster.Image != null && detail.Duration > 0, "poster art and film details");
-                    Expect(synopsis.Text.Contains("távoli partok felé") && details.Text.Contains("Kaland") && details.Text.Contains("00:12"), "plot and details: " + details.Text);
+                    Expect(synopsis.Text.Contains("távoli partok felé") && details.Text.Contains("Kaland") && details.Text.Contains(Format(detail.Duration)), "plot and details: " + details.Text);
                     await Until(() => tiles.Controls[0].Controls.OfType<PictureBox>().First().Image != null, "tile art");
                     search.Text = "";
                     Click(this, "Élő TV");
@@ -321,6 +388,156 @@ namespace MelmeVex
                     }
                     finally { other.Close(); }
                     await Until(() => other.IsDisposed, "second window closed");
+                },
+                ["live: plays, channel down and up, pause, reconnect"] = async () =>
+                {
+                    Click(this, "Élő TV");
+                    await Until(() => kind == "live" && !loading, "live section");
+                    channels.SelectedIndex = 0;
+                    await Until(() => current == visible[0] && engine.State == 3, "live playback");
+                    Key(this, Keys.Down);
+                    await Until(() => current == visible[1] && engine.State == 3 && channels.SelectedIndex == 1, "channel down");
+                    Key(this, Keys.Up);
+                    await Until(() => current == visible[0] && engine.State == 3 && channels.SelectedIndex == 0, "channel up");
+                    volume.Value = 35;
+                    // Moving the selection to the channel starts it once more; that start ends first.
+                    await Task.Delay(1000);
+                    await Until(() => engine.State == 3, "channel up settled");
+                    Click(this, "Szünet");
+                    await Until(() => engine.State == 4, "paused");
+                    Click(this, "Folytatás");
+                    await Until(() => engine.State == 3 && pause.Text == "Szünet", "resumed");
+                    int before = totalRetries;
+                    await Until(() => totalRetries > before, "reconnect once the stream stopped", 40000);
+                    Expect(status.Text == "Kapcsolat megszakadt • újracsatlakozás…", status.Text);
+                    await Until(() => engine.State == 3 && engine.Time > 0, "playing again");
+                },
+                ["film: resume question, seek bar, speed, zoom, audio and subtitle tracks"] = async () =>
+                {
+                    Click(this, "Filmek");
+                    await Until(() => kind == "movie" && !loading, "films section");
+                    search.Text = "partok";
+                    var film = await Choose(0);
+                    saved.History[film.Key] = new Mark { Position = 6000, Duration = 12000 };
+                    string question = null;
+                    Answer(box => { question = MessageText(box); Click(box, "Yes"); });
+                    Click(this, "▶ Lejátszás");
+                    await Until(() => current == film && engine.State == 3 && engine.Time >= 5500, "resumed near 6 s");
+                    Expect(question.StartsWith("Folytatod innen: 00:06?"), question);
+                    engine.Pause(true); paused = true;
+                    seek.Value = 2500;
+                    Raise(seek, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+                    await Until(() => Math.Abs(engine.Time - engine.Length / 4) < 1000, "seek bar to a quarter");
+                    Click(this, "Szünet");
+                    Answer(settings => { var boxes = All(settings).OfType<ComboBox>().ToList(); boxes[1].SelectedIndex = 4; boxes[2].SelectedIndex = 5; Click(settings, "Mentés"); });
+                    Click(this, "Beállítások");
+                    Expect(libvlc_media_player_get_rate(Player) == 2f, "speed 2×");
+                        await Until(() => lastCrop == 4, "zoom crop applied");
+                    engine.Rate(1f); saved.Zoom = 0;
+                    foreach (var subtitles in new[] { false, true })
+                    {
+                        int chosen = -2;
+                        Answer(dialog => { var list = All(dialog).OfType<ListBox>().First(); list.SelectedIndex = list.Items.Count - 1; chosen = ((Engine.Track)list.SelectedItem).Id; Click(dialog, "Kiválasztás"); });
+                        Click(this, subtitles ? "Felirat" : "Hang");
+                        await Until(() => chosen > -2 && (subtitles ? libvlc_video_get_spu(Player) : libvlc_audio_get_track(Player)) == chosen, (subtitles ? "subtitle" : "audio") + " track " + chosen);
+                    }
+                    search.Text = "";
+                },
+                ["full screen: controls hide and come back, keys and buttons"] = async () =>
+                {
+                    Expect(current != null && current.Kind == "movie", "a film is playing");
+                    KeepAnswering("No");
+                    Click(this, "Teljes képernyő");
+                    Expect(fullMode && fullWindow != null && fullControls.Visible, "full screen");
+                    await Until(() => !fullControls.Visible, "controls hidden after 3 s", 6000);
+                    // The window the user looks at in full screen is the active one.
+                    fullWindow.Activate();
+                    await Until(() => Form.ActiveForm == fullWindow, "full screen window active", 3000);
+                    Cursor.Position = new Point(fullWindow.Left + (Cursor.Position.X < fullWindow.Left + 400 ? 600 : 200), fullWindow.Top + 200);
+                    await Until(() => fullControls.Visible, "controls back after a move", 3000);
+                    SeekTime(6000); await Until(() => Math.Abs(engine.Time - 6000) < 800, "at 6 s");
+                    Key(fullWindow, Keys.Left); await Until(() => engine.Time < 1500, "left: back 10 s to the start");
+                    Key(fullWindow, Keys.Right); await Until(() => engine.Time > 9000, "right: 10 s on");
+                    Click(fullWindow, "−10 mp"); await Until(() => engine.Time < 3000, "−10 mp");
+                    Click(fullWindow, "+10 mp"); await Until(() => engine.Time > 9000, "+10 mp");
+                    SeekTime(3000); await Until(() => Math.Abs(engine.Time - 3000) < 800, "at 3 s");
+                    Key(fullWindow, Keys.Space); await Until(() => engine.State == 4, "space pauses");
+                    long at = engine.Time;
+                    // Without a video output here libVLC cannot step a frame on; period keeps it paused.
+                    Key(fullWindow, Keys.OemPeriod); await Task.Delay(300); Expect(engine.State == 4, "period: frame step paused");
+                    Key(fullWindow, Keys.Oemcomma); await Until(() => engine.Time < at, "comma: a frame back");
+                    Key(fullWindow, Keys.M);
+                    Key(fullWindow, Keys.Space); await Until(() => engine.State == 3, "space plays");
+                    var film = current;
+                    Key(fullWindow, Keys.PageDown); await Until(() => current != film && current.Kind == "movie" && engine.State == 3, "page down: next film");
+                    Key(fullWindow, Keys.PageUp); await Until(() => current == film && engine.State == 3, "page up: previous film");
+                    foreach (var key in new[] { Keys.Escape, Keys.F, Keys.Enter })
+                    {
+                        if (!fullMode) Key(this, Keys.F11);
+                        Expect(fullMode, "F11 enters full screen");
+                        Key(fullWindow, key);
+                        Expect(!fullMode && fullWindow == null && video.Parent == playerHost.Controls[0], key + " leaves full screen");
+                    }
+                },
+                ["series: picker, episode buttons, next-episode offer"] = async () =>
+                {
+                    Click(this, "Sorozatok");
+                    await Until(() => kind == "series" && !loading, "series section");
+                    KeepAnswering("No");
+                    Item picked = null;
+                    Action<Form> pick = picker => { picked = ((EpisodePicker)picker).SelectedEpisode; Click(picker, "▶ Lejátszás"); };
+                    var series = await Choose(0);
+                    Answer(pick);
+                    Click(this, "▶ Lejátszás");
+                    await Until(() => current != null && current.Kind == "episode" && engine.State == 3, "episode playback");
+                    Expect(picked.Episode == 1 && current == picked && parentSeries == series && episodeButtons.All(x => x.Visible), "first episode preselected");
+                    Click(this, "Epizód ›");
+                    await Until(() => current.Episode == 2 && engine.State == 3 && engine.Time > 1000, "next episode");
+                    await Choose(0);
+                    Answer(pick);
+                    Click(this, "▶ Lejátszás");
+                    await Until(() => current != null && current.Episode == 2 && engine.State == 3, "picker on the last watched");
+                    Click(this, "‹ Epizód");
+                    await Until(() => current.Episode == 1 && engine.State == 3, "previous episode");
+                    Form offer = null;
+                    Answer(window => offer = window);
+                    engine.Seek(10500);
+                    await Until(() => current.Episode == 2 && engine.State == 3, "countdown starts the next episode", 30000);
+                    Expect(offer is NextEpisodeWindow, "next-episode offer");
+                    Click(this, "‹ Epizód");
+                    await Until(() => current.Episode == 1 && engine.State == 3, "back to the first");
+                    Answer(window => Click(window, "Ne induljon tovább"));
+                    engine.Seek(10500);
+                    await Until(() => engine.State == PlaybackState.Stopped && nextEpisodeDialog == null && endedEpisodeToken == playToken, "offer cancelled", 15000);
+                    await Task.Delay(1000);
+                    Expect(current.Episode == 1, "cancel keeps the ended episode");
+                },
+                ["media player: USB / HDD and network folders, play, resume mark"] = async () =>
+                {
+                    Answer(Browse(Path.Combine(jobMedia, "movie", "Kaland"), "Távoli partok (2021).mp4"));
+                    Click(this, "Médialejátszó");
+                    await Until(() => kind == "local" && current != null && current.Kind == "local" && engine.State == 3, "local playback");
+                    var first = current;
+                    Expect(heading.Text == "Médialejátszó" && Count("local") == 1 && saved.MediaDirectory == Path.Combine(jobMedia, "movie", "Kaland"), "local section");
+                    await Task.Delay(1000);
+                    string share = null;
+                    Answer(Browse(Path.Combine(jobMedia, "live", "Sport"), "Sport 1.mp4", browser => share = All(browser).OfType<TextBox>().First().Text));
+                    Click(this, "Hálózat");
+                    await Until(() => current != null && current.Name == "Sport 1" && engine.State == 3, "network folder playback");
+                    Expect(share == @"\\NAS\megosztas", "network entry: " + share);
+                    Expect(saved.History.ContainsKey(first.Key) && saved.History[first.Key].Position > 0, "resume mark of the first file");
+                },
+                ["closing during playback saves the mark and stops the engine"] = async () =>
+                {
+                    var other = new MainForm(new Saved { Language = "hu" }, true);
+                    other.Show();
+                    await Until(() => other.engine != null, "engine");
+                    var item = LocalMedia.Item(Path.Combine(jobMedia, "live", "Sport", "Sport 1.mp4"));
+                    await other.Play(item, null, false);
+                    await Until(() => other.engine.State == 3 && other.engine.Time > 500, "playback");
+                    other.Close();
+                    await Until(() => other.IsDisposed, "window closed");
+                    Expect(other.engine == null && other.saved.History.ContainsKey(item.Key) && other.saved.History[item.Key].Position > 0, "mark saved, engine stopped");
                 },
                 ["the saved playlist loads at the next start"] = async () =>
                 {
