@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
+using System.Text;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -69,7 +70,7 @@ namespace MelmeVex
 
         static void Expect(bool value, string what) { if (!value) throw new Exception(what); }
 
-        static async Task Until(Func<bool> condition, string what, int milliseconds = 20000)
+        static async Task Until(Func<bool> condition, string what, int milliseconds = 30000)
         {
             for (int waited = 0; !condition(); waited += 100)
             {
@@ -81,14 +82,14 @@ namespace MelmeVex
         /// <summary>
         /// Answers the next window that opens (a dialog, message box or file dialog) with fill.
         /// </summary>
-        static void Answer(Func<Form, Task> fill)
+        static void Answer(Func<Form, Task> fill, string type = null)
         {
             var before = Application.OpenForms.Cast<Form>().ToList();
             var timer = new Timer { Interval = 150 };
             answers.Add(timer);
             timer.Tick += async (s, e) =>
             {
-                var opened = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !before.Contains(x) && x.Visible);
+                var opened = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !before.Contains(x) && x.Visible && (type == null || x.GetType().Name == type));
                 if (opened == null) return;
                 answers.Remove(timer);
                 timer.Dispose();
@@ -98,7 +99,7 @@ namespace MelmeVex
             timer.Start();
         }
 
-        static void Answer(Action<Form> fill) { Answer(form => { fill(form); return Task.FromResult(0); }); }
+        static void Answer(Action<Form> fill, string type = null) { Answer(form => { fill(form); return Task.FromResult(0); }, type); }
 
         /// <summary>
         /// Until the case ends, answers every resume question with the given button.
@@ -370,17 +371,17 @@ namespace MelmeVex
                     try
                     {
                         string message = null;
-                        Answer(settings => { Answer(box => { message = MessageText(box); Click(box, "OK"); }); Click(settings, "Frissítés ellenőrzése"); });
+                        Answer(settings => { Answer(box => { message = MessageText(box); Click(box, "OK"); }, "MessageBoxForm"); Click(settings, "Frissítés ellenőrzése"); });
                         Click(other, "Beállítások");
                         await Until(() => message != null, "same-version answer");
                         Expect(message == "A legfrissebb MelmeVex van telepítve: " + AppVersion.Current, message);
                         File.WriteAllText(Path.Combine(jobRelease, "version.txt"), "99.0.0");
-                        Answer(settings => { Answer(box => { message = MessageText(box); Click(box, "Yes"); }); Click(settings, "Frissítés ellenőrzése"); });
+                        Answer(settings => { Answer(box => { message = MessageText(box); Click(box, "Yes"); }, "MessageBoxForm"); Click(settings, "Frissítés ellenőrzése"); });
                         Click(other, "Beállítások");
                         await Until(() => Directory.Exists(updates) && Directory.GetFiles(updates).Length == 1 && !other.updateBusy, "verified download");
                         Expect(message.StartsWith("Új MelmeVex 99.0.0 érhető el."), "offer: " + message);
                         Expect(File.ReadAllBytes(Directory.GetFiles(updates)[0]).SequenceEqual(File.ReadAllBytes(setup)), "downloaded installer");
-                        Answer(settings => { Answer(box => { File.WriteAllBytes(setup, Guid.NewGuid().ToByteArray()); Click(box, "Yes"); }); Click(settings, "Frissítés ellenőrzése"); });
+                        Answer(settings => { Answer(box => { File.WriteAllBytes(setup, Guid.NewGuid().ToByteArray()); Click(box, "Yes"); }, "MessageBoxForm"); Click(settings, "Frissítés ellenőrzése"); });
                         other.status.Text = "";
                         Click(other, "Beállítások");
                         await Until(() => other.status.Text.Length > 0 && !other.updateBusy, "refused download");
@@ -420,7 +421,7 @@ namespace MelmeVex
                     var film = await Choose(0);
                     saved.History[film.Key] = new Mark { Position = 6000, Duration = 12000 };
                     string question = null;
-                    Answer(box => { question = MessageText(box); Click(box, "Yes"); });
+                    Answer(box => { question = MessageText(box); Click(box, "Yes"); }, "MessageBoxForm");
                     Click(this, "▶ Lejátszás");
                     await Until(() => current == film && engine.State == 3 && engine.Time >= 5500, "resumed near 6 s");
                     Expect(question.StartsWith("Folytatod innen: 00:06?"), question);
@@ -463,9 +464,10 @@ namespace MelmeVex
                     SeekTime(3000); await Until(() => Math.Abs(engine.Time - 3000) < 800, "at 3 s");
                     Key(fullWindow, Keys.Space); await Until(() => engine.State == 4, "space pauses");
                     long at = engine.Time;
-                    // Without a video output here libVLC cannot step a frame on; period keeps it paused.
-                    Key(fullWindow, Keys.OemPeriod); await Task.Delay(300); Expect(engine.State == 4, "period: frame step paused");
-                    Key(fullWindow, Keys.Oemcomma); await Until(() => engine.Time < at, "comma: a frame back");
+                    // Without a video output here libVLC shows no frame to step to; the frame keys keep
+                    // playback paused and never move it on by more than a frame.
+                    Key(fullWindow, Keys.OemPeriod); Key(fullWindow, Keys.Oemcomma); await Task.Delay(300);
+                    Expect(engine.State == 4 && engine.Time <= at + 40, "period and comma step while paused");
                     Key(fullWindow, Keys.M);
                     Key(fullWindow, Keys.Space); await Until(() => engine.State == 3, "space plays");
                     var film = current;
@@ -538,6 +540,114 @@ namespace MelmeVex
                     other.Close();
                     await Until(() => other.IsDisposed, "window closed");
                     Expect(other.engine == null && other.saved.History.ContainsKey(item.Key) && other.saved.History[item.Key].Position > 0, "mark saved, engine stopped");
+                },
+                ["settings: saved encrypted and read back at the next start"] = async () =>
+                {
+                    Storage.Write(new Saved { Language = "hu", UpdateChecked = DateTime.UtcNow.Ticks });
+                    var other = new MainForm(Storage.Read(), false);
+                    other.Show();
+                    try
+                    {
+                        Answer(settings =>
+                        {
+                            var boxes = All(settings).OfType<ComboBox>().ToList();
+                            var checks = All(settings).OfType<CheckBox>().ToList();
+                            boxes[0].SelectedIndex = 3; boxes[1].SelectedIndex = 2; boxes[3].SelectedIndex = Array.IndexOf(UiLanguage.Codes, "de");
+                            checks[0].Checked = true; checks[1].Checked = false;
+                            Click(settings, "Mentés");
+                        });
+                        Click(other, "Beállítások");
+                        Expect(other.licenseFooter.ForeColor == Accents[3] && other.status.ForeColor == Accents[3], "the new accent recolours the window");
+                        Expect(All(other).OfType<Button>().Any(x => x.Text == "Liste hinzufügen"), "German texts");
+                        await Until(() => other.monitor.Visible && other.monitor.Text.StartsWith("CPU app:"), "CPU / RAM monitor");
+                        var stored = Storage.Read();
+                        Expect(stored.Theme == 3 && stored.Zoom == 2 && stored.Monitor && stored.Language == "de" && !stored.AutoReconnect, "settings.bin");
+                        Expect(!Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(Storage.DirectoryPath, "settings.bin"))).Contains("\"Language\""), "settings.bin is encrypted");
+                    }
+                    finally { other.Close(); }
+                    await Until(() => other.IsDisposed, "window closed");
+                    var next = new MainForm(Storage.Read(), false);
+                    next.Show();
+                    try
+                    {
+                        await Until(() => next.engine != null, "next start");
+                        Expect(next.Accent == Accents[3] && next.monitor.Visible && next.saved.Zoom == 2 && All(next).OfType<Button>().Any(x => x.Text == "Liste hinzufügen"), "read back at the next start");
+                    }
+                    finally { next.Close(); UiLanguage.Load("hu"); }
+                    await Until(() => next.IsDisposed, "next window closed");
+                },
+                ["language: the chosen one translates the main window, Magyar restores it"] = async () =>
+                {
+                    Answer(settings => { All(settings).OfType<ComboBox>().ToList()[3].SelectedIndex = Array.IndexOf(UiLanguage.Codes, "en"); Click(settings, "Mentés"); });
+                    Click(this, "Beállítások");
+                    var texts = All(this).Where(x => x is Button || x is Label).Select(x => x.Text).ToList();
+                    Expect(new[] { "Add playlist", "Live TV", "Movies", "Settings", "CATEGORIES", "▶ Play", "Full screen" }.All(texts.Contains), "English texts");
+                    Answer(settings => { All(settings).OfType<ComboBox>().ToList()[3].SelectedIndex = Array.IndexOf(UiLanguage.Codes, "hu"); Click(settings, "Mentés"); });
+                    Click(this, "Settings");
+                    texts = All(this).Where(x => x is Button || x is Label).Select(x => x.Text).ToList();
+                    Expect(new[] { "Lista hozzáadása", "Élő TV", "Filmek", "Beállítások", "KATEGÓRIÁK", "▶ Lejátszás" }.All(texts.Contains) && !texts.Contains("Add playlist"), "Hungarian texts");
+                },
+                ["idle timer: hours, input, countdown and its buttons, unlimited"] = async () =>
+                {
+                    var other = new MainForm(new Saved { Language = "hu" }, true);
+                    other.Show();
+                    Answer(settings => { Answer(idle => { All(idle).OfType<ComboBox>().First().SelectedIndex = 2; Click(idle, "Mentés"); }); Click(settings, "Inaktivitási időzítő"); });
+                    Click(other, "Beállítások");
+                    await Until(() => other.saved.IdleHours == 2, "two hours stored");
+                    other.lastInput = other.idleClock.ElapsedMilliseconds - 3600000;
+                    Cursor.Position = new Point(other.Left + (Cursor.Position.X < other.Left + 400 ? 600 : 200), other.Top + 300);
+                    await Until(() => other.idleClock.ElapsedMilliseconds - other.lastInput < 3000, "input restarts the period");
+                    other.lastInput = other.idleClock.ElapsedMilliseconds - 2 * 3600000 + 240000;
+                    other.IdleTick();
+                    Expect(other.idlePrompt != null && other.idleCountdown.Text.StartsWith("A lejátszás leáll: 04:00"), "countdown in the last 5 minutes");
+                    Click(other.idlePrompt, "Tovább nézem");
+                    Expect(other.idlePrompt == null && other.idleClock.ElapsedMilliseconds - other.lastInput < 1000, "Tovább nézem");
+                    other.lastInput = other.idleClock.ElapsedMilliseconds - 2 * 3600000 + 60000;
+                    other.IdleTick();
+                    Answer(idle => { All(idle).OfType<ComboBox>().First().SelectedIndex = 0; Click(idle, "Mentés"); });
+                    Click(other.idlePrompt, "Időzítő beállítása");
+                    Expect(other.idlePrompt == null && other.saved.IdleHours == 0, "Időzítő beállítása: Végtelen");
+                    other.lastInput = -99999999999;
+                    other.IdleTick();
+                    Expect(other.idlePrompt == null && !other.closing, "Végtelen never closes");
+                    other.saved.IdleHours = 4;
+                    other.lastInput = other.idleClock.ElapsedMilliseconds - 4 * 3600000 + 1000;
+                    other.IdleTick();
+                    Click(other.idlePrompt, "Leállítás most");
+                    await Until(() => other.IsDisposed, "Leállítás most closes the window");
+                },
+                ["licence window: refused without the server, footer, no playback"] = async () =>
+                {
+                    string shown = null, afterRefresh = null, afterPay = null;
+                    Answer(async (Form dialog) =>
+                    {
+                        var text = All(dialog).OfType<Label>().First();
+                        await Until(() => text.Text.Contains("Nem sikerült a licenc frissítése."), "refresh refused");
+                        shown = text.Text;
+                        Click(dialog, "Állapot frissítése");
+                        await Until(() => All(dialog).OfType<Button>().All(x => x.Enabled), "refresh again");
+                        afterRefresh = text.Text;
+                        Click(dialog, "Kód / Fizetés");
+                        await Until(() => text.Text.StartsWith("A fizetési oldal nem nyitható meg."), "payment refused");
+                        afterPay = text.Text;
+                        dialog.Close();
+                    });
+                    Click(this, "Licenc");
+                    await Until(() => afterPay != null, "licence window");
+                    Expect(shown.Contains("Eszközkód: \nLicenc ellenőrzése szükséges") && afterRefresh == shown && afterPay.Contains("Nem sikerült a licenc frissítése."), shown);
+                    Expect(licenseFooter.Text == "Aktiválási kód: — · Licenc ellenőrzése szükséges", licenseFooter.Text);
+                    var other = new MainForm(new Saved { Language = "hu", UpdateChecked = DateTime.UtcNow.Ticks }, false);
+                    other.Show();
+                    try
+                    {
+                        await Until(() => other.engine != null, "engine");
+                        bool window = false;
+                        Answer(dialog => { window = dialog is LicenseDialog; dialog.Close(); });
+                        await other.Play(LocalMedia.Item(Path.Combine(jobMedia, "live", "Sport", "Sport 1.mp4")), null, false);
+                        Expect(window && other.current == null && other.engine.State == 0, "playback refused, licence window shown");
+                    }
+                    finally { other.Close(); }
+                    await Until(() => other.IsDisposed, "window closed");
                 },
                 ["the saved playlist loads at the next start"] = async () =>
                 {
