@@ -25,7 +25,7 @@ namespace MelmeVex
         {
             Text = series + " · Epizódok"; Size = new Size(620, 520); StartPosition = FormStartPosition.CenterParent;
             BackColor = background; ForeColor = Color.White; Font = new Font("Segoe UI", 12); ShowInTaskbar = false; MinimizeBox = false;
-            list.Dock = DockStyle.Fill; list.BackColor = card; list.ForeColor = Color.White; list.BorderStyle = BorderStyle.None; list.IntegralHeight = false;
+            list.Dock = DockStyle.Fill; list.BackColor = card; list.ForeColor = Color.White; list.BorderStyle = BorderStyle.None; list.IntegralHeight = false; list.FormattingEnabled = true;
             list.Format += (s, e) => { var item = (Item)e.ListItem; e.Value = "S" + item.Season.ToString("00") + "E" + item.Episode.ToString("00") + "   " + item.Name; };
             foreach (var episode in episodes) list.Items.Add(episode);
             int last = episodes.FindIndex(x => x.Id == lastEpisodeId);

@@ -205,6 +205,8 @@ namespace MelmeVex
                 // Every key is swallowed so no key reaches the controls behind it.
                 e.SuppressKeyPress = true;
             };
+            // Page Up / Page Down change the live channel and F11 leaves, as on the main window.
+            fullWindow.KeyDown += OnFormKeyDown;
             // Under test the window stays invisible and off the taskbar but still runs its real
             // logic.
             if (testing)

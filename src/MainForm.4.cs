@@ -144,6 +144,8 @@ namespace MelmeVex
      previous.Dispose();
     library.Clear();
     kind="live";
+    heading.Text="Élő TV";
+    foreach(var nav in navigationButtons)nav.Value.Active=nav.Key==heading.Text;
     group="Összes";
     Store("live",items);
     BuildCategories("");

@@ -149,6 +149,7 @@ namespace MelmeVex
         [DllImport("libvlc.dll", CallingConvention = CallingConvention.Cdecl)] static extern float libvlc_media_player_get_rate(IntPtr player);
         [DllImport("libvlc.dll", CallingConvention = CallingConvention.Cdecl)] static extern int libvlc_audio_get_track(IntPtr player);
         [DllImport("libvlc.dll", CallingConvention = CallingConvention.Cdecl)] static extern int libvlc_video_get_spu(IntPtr player);
+        [DllImport("libvlc.dll", CallingConvention = CallingConvention.Cdecl)] static extern uint libvlc_media_player_has_vout(IntPtr player);
         IntPtr Player { get { return (IntPtr)typeof(Engine).GetField("player", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(engine); } }
 
         /// <summary>
@@ -245,8 +246,11 @@ namespace MelmeVex
                 },
                 ["add get.php link becomes an Xtream login"] = async () =>
                 {
+                    Click(this, "Filmek");
+                    await Until(() => kind == "movie" && !loading, "films section");
                     await AddList(jobBase + "/get.php?username=" + jobUser + "&password=" + jobPassword + "&type=m3u_plus", "", "");
                     Expect(saved.Xtream && saved.User == jobUser && saved.Address == jobBase, "get.php login " + saved.Address);
+                    Expect(kind == "live" && heading.Text == "Élő TV" && navigationButtons["Élő TV"].Active && !navigationButtons["Filmek"].Active, "heading after the import: " + heading.Text);
                 },
                 ["wrong password or empty address keeps the list"] = async () =>
                 {
@@ -267,9 +271,12 @@ namespace MelmeVex
                         Answer(Pick(plain)); Click(this, "Fájl");
                         await Until(() => !loading && saved.Address == plain, "M3U file load");
                         Expect(!saved.Xtream && Count("live") == 3, "M3U file");
+                        Click(this, "Sorozatok");
+                        await Until(() => kind == "series" && !loading, "series section");
                         Answer(Pick(export)); Click(this, "Fájl");
                         await Until(() => !loading && saved.Xtream, "export file load");
                         Expect(saved.Address == jobBase && saved.User == jobUser && Count("live") == 3, "export detected as Xtream");
+                        Expect(heading.Text == "Élő TV" && navigationButtons["Élő TV"].Active && !navigationButtons["Sorozatok"].Active, "heading after the file: " + heading.Text);
                     }
                     finally { File.Delete(plain); File.Delete(export); }
                 },
@@ -342,8 +349,11 @@ namespace MelmeVex
                 },
                 ["QR code upload replaces the list, for each kind"] = async () =>
                 {
+                    Click(this, "Sorozatok");
+                    await Until(() => kind == "series" && !loading, "series section");
                     await UploadByQr(new Dictionary<string, string> { ["kind"] = "text", ["text"] = "#EXTM3U\n#EXTINF:-1 group-title=\"Telefon\",Feltöltött\n" + jobBase + "/live/" + jobUser + "/" + jobPassword + "/1.mp4\n" });
                     Expect(status.Text == "Távoli lista betöltve • 1 elem" && Count("live") == 1 && saved.RemoteText.Contains("Feltöltött"), "text: " + status.Text);
+                    Expect(heading.Text == "Élő TV" && navigationButtons["Élő TV"].Active && !navigationButtons["Sorozatok"].Active, "heading after the upload: " + heading.Text);
                     await UploadByQr(new Dictionary<string, string> { ["kind"] = "url", ["url"] = jobBase + "/playlist.m3u" });
                     Expect(status.Text.StartsWith("Távoli lista betöltve") && Count("live") == 3 && saved.Address == jobBase + "/playlist.m3u" && !saved.Xtream, "url: " + status.Text);
                     await UploadByQr(new Dictionary<string, string> { ["kind"] = "account", ["base"] = jobBase, ["user"] = jobUser, ["password"] = jobPassword });
@@ -373,7 +383,7 @@ namespace MelmeVex
                         string message = null;
                         Answer(settings => { Answer(box => { message = MessageText(box); Click(box, "OK"); }, "MessageBoxForm"); Click(settings, "Frissítés ellenőrzése"); });
                         Click(other, "Beállítások");
-                        await Until(() => message != null, "same-version answer");
+                        await Until(() => message != null && !other.updateBusy, "same-version answer");
                         Expect(message == "A legfrissebb MelmeVex van telepítve: " + AppVersion.Current, message);
                         File.WriteAllText(Path.Combine(jobRelease, "version.txt"), "99.0.0");
                         Answer(settings => { Answer(box => { message = MessageText(box); Click(box, "Yes"); }, "MessageBoxForm"); Click(settings, "Frissítés ellenőrzése"); });
@@ -422,8 +432,10 @@ namespace MelmeVex
                     saved.History[film.Key] = new Mark { Position = 6000, Duration = 12000 };
                     string question = null;
                     Answer(box => { question = MessageText(box); Click(box, "Yes"); }, "MessageBoxForm");
+                    Expect(poster.Visible, "a chosen film shows its poster");
                     Click(this, "▶ Lejátszás");
                     await Until(() => current == film && engine.State == 3 && engine.Time >= 5500, "resumed near 6 s");
+                    await Until(() => libvlc_media_player_has_vout(Player) > 0 && !poster.Visible, "the picture in the video panel, no poster over it");
                     Expect(question.StartsWith("Folytatod innen: 00:06?"), question);
                     engine.Pause(true); paused = true;
                     seek.Value = 2500;
@@ -464,8 +476,7 @@ namespace MelmeVex
                     SeekTime(3000); await Until(() => Math.Abs(engine.Time - 3000) < 800, "at 3 s");
                     Key(fullWindow, Keys.Space); await Until(() => engine.State == 4, "space pauses");
                     long at = engine.Time;
-                    // Without a video output here libVLC shows no frame to step to; the frame keys keep
-                    // playback paused and never move it on by more than a frame.
+                    // The frame keys keep playback paused and never move it on by more than a frame.
                     Key(fullWindow, Keys.OemPeriod); Key(fullWindow, Keys.Oemcomma); await Task.Delay(300);
                     Expect(engine.State == 4 && engine.Time <= at + 40, "period and comma step while paused");
                     Key(fullWindow, Keys.M);
@@ -473,13 +484,23 @@ namespace MelmeVex
                     var film = current;
                     Key(fullWindow, Keys.PageDown); await Until(() => current != film && current.Kind == "movie" && engine.State == 3, "page down: next film");
                     Key(fullWindow, Keys.PageUp); await Until(() => current == film && engine.State == 3, "page up: previous film");
-                    foreach (var key in new[] { Keys.Escape, Keys.F, Keys.Enter })
+                    foreach (var key in new[] { Keys.Escape, Keys.F, Keys.Enter, Keys.F11 })
                     {
                         if (!fullMode) Key(this, Keys.F11);
                         Expect(fullMode, "F11 enters full screen");
+                        await Until(() => libvlc_media_player_has_vout(Player) > 0, "the picture in full screen");
                         Key(fullWindow, key);
                         Expect(!fullMode && fullWindow == null && video.Parent == playerHost.Controls[0], key + " leaves full screen");
                     }
+                    Click(this, "Élő TV");
+                    await Until(() => kind == "live" && !loading, "live section");
+                    channels.SelectedIndex = 0;
+                    await Until(() => current == visible[0] && engine.State == 3, "live playback");
+                    Key(this, Keys.F11);
+                    Key(fullWindow, Keys.PageDown);
+                    await Until(() => current == visible[1] && engine.State == 3, "page down: next channel in full screen");
+                    Key(fullWindow, Keys.Escape);
+                    Expect(!fullMode, "Escape leaves full screen");
                 },
                 ["series: picker, episode buttons, next-episode offer"] = async () =>
                 {
@@ -487,7 +508,12 @@ namespace MelmeVex
                     await Until(() => kind == "series" && !loading, "series section");
                     KeepAnswering("No");
                     Item picked = null;
-                    Action<Form> pick = picker => { picked = ((EpisodePicker)picker).SelectedEpisode; Click(picker, "▶ Lejátszás"); };
+                    Action<Form> pick = picker =>
+                    {
+                        var rows = All(picker).OfType<ListBox>().First();
+                        Expect(rows.GetItemText(rows.Items[0]) == "S01E01   Kezdet", "episode row: " + rows.GetItemText(rows.Items[0]));
+                        picked = ((EpisodePicker)picker).SelectedEpisode; Click(picker, "▶ Lejátszás");
+                    };
                     var series = await Choose(0);
                     Answer(pick);
                     Click(this, "▶ Lejátszás");
