@@ -145,7 +145,7 @@ namespace MelmeVex
     library.Clear();
     kind="live";
     heading.Text="Élő TV";
-    foreach(var nav in navigationButtons)nav.Value.Active=nav.Key==heading.Text;
+    ActivateNavigation();
     group="Összes";
     Store("live",items);
     BuildCategories("");

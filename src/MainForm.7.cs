@@ -58,7 +58,7 @@ try
         // The old provider is disposed only once the new one has loaded, and every cached
         // catalogue is dropped because it belonged to the previous source.
         if(this.provider!=null) this.provider.Dispose();this.provider=source;this.saved.Address=next.Address;this.saved.RemoteText="";this.saved.User=next.User;this.saved.Password=next.Password;this.saved.Xtream=next.Xtream;this.saved.Epg=next.Epg;this.provider.Settings.History=this.saved.History;this.provider.Settings.Favorites=this.saved.Favorites;this.library.Clear();this.Store("live",list);this.Save();this.kind="live";this.group="Összes";this.BuildCategories("");this.Filter();this.status.Text="Lista betöltve • "+list.Count+" elem";
-        this.heading.Text="Élő TV";foreach(var nav in this.navigationButtons)nav.Value.Active=nav.Key==this.heading.Text;
+        this.heading.Text="Élő TV";this.ActivateNavigation();
     }
     catch { source.Dispose();throw; }
 }
@@ -79,7 +79,7 @@ try
     Saved next=Provider.FromM3uFile(dialog.FileName);Provider source=new Provider(next);
     try { await source.Login(this.lifetime.Token);List<Item> list=await source.Load("live",this.lifetime.Token);
         if(this.provider!=null) this.provider.Dispose();this.provider=source;this.saved.Address=next.Address;this.saved.RemoteText="";this.saved.User=next.User;this.saved.Password=next.Password;this.saved.Xtream=next.Xtream;this.saved.Epg=next.Epg;this.library.Clear();this.kind="live";this.group="Összes";this.Store("live",list);this.Save();this.BuildCategories("");this.Filter();
-        this.heading.Text="Élő TV";foreach(var nav in this.navigationButtons)nav.Value.Active=nav.Key==this.heading.Text;
+        this.heading.Text="Élő TV";this.ActivateNavigation();
     }
     catch { source.Dispose();throw; }
 }
@@ -101,7 +101,7 @@ if(target!=this.kind)
 }
 this.kind=target;
 this.group="Összes";this.search.Text="";this.page=0;this.heading.Text=this.kind=="movie"?"Filmek":this.kind=="series"?"Sorozatok":this.kind=="local"?"Médialejátszó":"Élő TV";
-foreach(var nav in this.navigationButtons)nav.Value.Active=nav.Key==this.heading.Text;
+this.ActivateNavigation();
 // Catalogues are loaded lazily, once per section, and only when a provider exists; local media
 // never goes through the provider.
 if(this.kind!="local"&&this.provider!=null&&!this.library.ContainsKey(this.kind))

@@ -445,7 +445,7 @@ namespace MelmeVex
                     Answer(settings => { var boxes = All(settings).OfType<ComboBox>().ToList(); boxes[1].SelectedIndex = 4; boxes[2].SelectedIndex = 5; Click(settings, "Mentés"); });
                     Click(this, "Beállítások");
                     Expect(libvlc_media_player_get_rate(Player) == 2f, "speed 2×");
-                        await Until(() => lastCrop == 4, "zoom crop applied");
+                    await Until(() => lastCrop == 4, "zoom crop applied");
                     engine.Rate(1f); saved.Zoom = 0;
                     foreach (var subtitles in new[] { false, true })
                     {
