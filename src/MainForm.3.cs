@@ -141,8 +141,8 @@ namespace MelmeVex
                 Dock = DockStyle.Fill, ForeColor = Color.White,
                 Text = time.Text, TextAlign = ContentAlignment.MiddleLeft
             };
-            // This slider uses a 0 to 10000 fraction scale that SeekTo expects, unlike the main
-            // slider, which the tick sets in milliseconds.
+            // This slider uses the 0 to 10000 fraction scale that SeekTo expects, like the main
+            // slider, whose value it starts from.
             fullSeek = new SoftTrackBar(() => Accent)
             {
                 Dock = DockStyle.Fill, Maximum = 10000, TickStyle = TickStyle.None,
