@@ -7,7 +7,7 @@ namespace MelmeVex {
 /// <summary>
 /// The libVLC player state in which the media has played to its end (libvlc_Ended).
 /// </summary>
-public static class PlaybackState{public const int Stopped=6;}
+public static class PlaybackState{public const int Ended=6;}
 /// <summary>
 /// Wraps one libVLC instance and one player drawing into the given window. Play, Stop and Dispose
 /// are serialised by the semaphore, and while Changing is set every getter returns a neutral value

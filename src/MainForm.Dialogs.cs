@@ -72,7 +72,7 @@ namespace MelmeVex
                 var list = new ListBox { Dock = DockStyle.Fill };
                 foreach (var t in tracks) { list.Items.Add(t); }
                 dialog.Controls.Add(list);
-                var select = B("Kiválasztás", () => { dialog.DialogResult = DialogResult.OK; });
+                var select = Button("Kiválasztás", () => { dialog.DialogResult = DialogResult.OK; });
                 select.Dock = DockStyle.Bottom;
                 dialog.Controls.Add(select);
                 // Picking only checks for an OK result; closing without a selection changes
@@ -156,23 +156,23 @@ namespace MelmeVex
             transport.Controls.Add(fullTime, 0, 0);
             transport.Controls.Add(fullSeek, 1, 0);
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(12, 8, 12, 0) };
-            buttons.Controls.Add(B("‹ Vissza", () => ExitFull()));
-            buttons.Controls.Add(B("Szünet / folytatás", () => { paused = !paused; engine.Pause(paused); }));
-            buttons.Controls.Add(B("EPG / infó", () => EpgDialog()));
-            buttons.Controls.Add(B("−10 mp", () => { if (current != null && current.Kind != "live") { SeekTime(engine.Time - 10000); } }));
-            buttons.Controls.Add(B("+10 mp", () => { if (current != null && current.Kind != "live") { SeekTime(engine.Time + 10000); } }));
-            buttons.Controls.Add(B("⏮ Epizód", async () =>
+            buttons.Controls.Add(Button("‹ Vissza", () => ExitFull()));
+            buttons.Controls.Add(Button("Szünet / folytatás", () => { paused = !paused; engine.Pause(paused); }));
+            buttons.Controls.Add(Button("EPG / infó", () => EpgDialog()));
+            buttons.Controls.Add(Button("−10 mp", () => { if (current != null && current.Kind != "live") { SeekTime(engine.Time - 10000); } }));
+            buttons.Controls.Add(Button("+10 mp", () => { if (current != null && current.Kind != "live") { SeekTime(engine.Time + 10000); } }));
+            buttons.Controls.Add(Button("⏮ Epizód", async () =>
             {
                 var previous = await Neighbour(kind, current, -1);
                 if (previous != null) { ShowDetail(previous); await Play(previous, parentSeries, false); }
             }));
-            buttons.Controls.Add(B("Epizód ⏭", async () =>
+            buttons.Controls.Add(Button("Epizód ⏭", async () =>
             {
                 var next = await Neighbour(kind, current, 1);
                 if (next != null) { ShowDetail(next); await Play(next, parentSeries, false); }
             }));
-            buttons.Controls.Add(B("Hang", () => Tracks(false)));
-            buttons.Controls.Add(B("Felirat", () => Tracks(true)));
+            buttons.Controls.Add(Button("Hang", () => Tracks(false)));
+            buttons.Controls.Add(Button("Felirat", () => Tracks(true)));
             fullControls.Controls.Add(buttons);
             fullControls.Controls.Add(transport);
             // The video control is moved into the fullscreen window and not copied; ExitFull moves
@@ -186,8 +186,7 @@ namespace MelmeVex
                 if (e.KeyCode == Keys.Escape) { ExitFull(); }
                 if (e.KeyCode == Keys.Space) { paused = !paused; engine.Pause(paused); }
                 if (e.KeyCode == Keys.F || e.KeyCode == Keys.Enter) { ExitFull(); }
-                // This local variable hides the current field only inside this branch.
-                if (e.KeyCode == Keys.M) { bool current = engine.Muted(); engine.Mute(!current); }
+                if (e.KeyCode == Keys.M) { bool muted = engine.Muted(); engine.Mute(!muted); }
                 if (kind != "live" && e.KeyCode == Keys.Oemcomma) { engine.Frame(-1); }
                 if (kind != "live" && e.KeyCode == Keys.OemPeriod) { engine.Frame(1); }
                 if (kind != "live" && e.KeyCode == Keys.Left) { SeekTime(engine.Time - 10000); }
@@ -288,9 +287,9 @@ namespace MelmeVex
                 panel.Controls.Add(language);
                 var reconnect = new CheckBox { Text = "Automatikus újracsatlakozás", Width = 350, Checked = saved.AutoReconnect };
                 panel.Controls.Add(reconnect);
-                panel.Controls.Add(B("Inaktivitási időzítő", () => { dialog.Close(); IdleSettings(); }));
-                panel.Controls.Add(B("Frissítés ellenőrzése", () => { dialog.Close(); ScheduleUpdateCheck(true); }));
-                panel.Controls.Add(B("Mentés", () =>
+                panel.Controls.Add(Button("Inaktivitási időzítő", () => { dialog.Close(); IdleSettings(); }));
+                panel.Controls.Add(Button("Frissítés ellenőrzése", () => { dialog.Close(); ScheduleUpdateCheck(true); }));
+                panel.Controls.Add(Button("Mentés", () =>
                 {
                     saved.Language = UiLanguage.Codes[language.SelectedIndex];
                     saved.AutoReconnect = reconnect.Checked;

@@ -123,7 +123,7 @@ namespace MelmeVex {
             var item = epgRows.Dequeue();var remembered = provider;
             // Both caches are capped at 256 entries by dropping the first key the dictionary
             // enumerates.
-            try { try { var rows = await remembered.Epg(item, lifetime.Token); if (provider == remembered && !closing) { var item2 = rows.FirstOrDefault(x => x.Current); rowProgrammes[item.Key] = item2; if (rowProgrammes.Count > 256) rowProgrammes.Remove(rowProgrammes.Keys.First()); rowEpg[item.Key] = item2 == null ? "Nincs aktuális műsoradat" : item2.ToString(); if (rowEpg.Count > 256) rowEpg.Remove(rowEpg.Keys.First()); channels.Invalidate(); } } catch { if (!closing && provider == remembered) rowEpg[item.Key] = "Nincs aktuális műsoradat"; } } finally { epgRowsBusy = false; }
+            try { try { var rows = await remembered.Epg(item, lifetime.Token); if (provider == remembered && !closing) { var programme = rows.FirstOrDefault(x => x.Current); rowProgrammes[item.Key] = programme; if (rowProgrammes.Count > 256) rowProgrammes.Remove(rowProgrammes.Keys.First()); rowEpg[item.Key] = programme == null ? "Nincs aktuális műsoradat" : programme.ToString(); if (rowEpg.Count > 256) rowEpg.Remove(rowEpg.Keys.First()); channels.Invalidate(); } } catch { if (!closing && provider == remembered) rowEpg[item.Key] = "Nincs aktuális műsoradat"; } } finally { epgRowsBusy = false; }
             if (!closing) { await Task.Delay(150); DrainRowEpg(); }
         }
         async void ShowEpg(Item item) {

@@ -28,9 +28,9 @@ namespace MelmeVex
                         status.Text = "Nincs elérhető epizód.";
                         return;
                     }
-                    Mark detail;
-                    saved.History.TryGetValue(item.Key, out detail);
-                    var dialog = new EpisodePicker(item.Name, episodeQueue, detail == null ? "" : detail.EpisodeId, Background, Card, Accent);
+                    Mark mark;
+                    saved.History.TryGetValue(item.Key, out mark);
+                    var dialog = new EpisodePicker(item.Name, episodeQueue, mark == null ? "" : mark.EpisodeId, Background, Card, Accent);
                     Item chosen;
                     try
                     {
@@ -64,7 +64,7 @@ namespace MelmeVex
         {
             if (closing || current == null || current.Kind != "episode" || parentSeries == null ||
                 endedEpisodeToken == playToken || nextEpisodeDialog != null ||
-                engine.Changing || engine.State != PlaybackState.Stopped) return;
+                engine.Changing || engine.State != PlaybackState.Ended) return;
             int index = episodeQueue.FindIndex(x => x.Key == current.Key);
             if (index < 0 || index + 1 >= episodeQueue.Count) return;
             // Records that this play has already had its offer, so a repeated stop of the same
@@ -84,7 +84,7 @@ namespace MelmeVex
                 finally { nextEpisodeDialog = null; }
                 // The dialog is modal, so playback may have changed while it was open. The next
                 // episode starts only if the same ended item is still current and stopped.
-                if (choice == DialogResult.OK && !closing && token == playToken && ReferenceEquals(current, ended) && engine.State == PlaybackState.Stopped)
+                if (choice == DialogResult.OK && !closing && token == playToken && ReferenceEquals(current, ended) && engine.State == PlaybackState.Ended)
                     await Play(next, parent, true);
             }
         }

@@ -45,7 +45,7 @@ using(Form dialog=new Form{Text="Lejátszási lista hozzáadása",Size=new Size(
 TableLayoutPanel p=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(22),ColumnCount=1,RowCount=7};dialog.Controls.Add(p);TextBox address=new TextBox{Dock=DockStyle.Fill,Text=this.saved.Address};TextBox user=new TextBox{Dock=DockStyle.Fill,Text=this.saved.User};TextBox password=new TextBox{Dock=DockStyle.Fill,Text=this.saved.Password,UseSystemPasswordChar=true};
 p.Controls.Add(new Label{Text="M3U-cím vagy Xtream szervercím",AutoSize=true});p.Controls.Add(address);
 p.Controls.Add(new Label{Text="Xtream felhasználónév (M3U-hoz üres)",AutoSize=true});p.Controls.Add(user);
-p.Controls.Add(new Label{Text="Jelszó",AutoSize=true});p.Controls.Add(password);Button load=this.B("Betöltés",()=>dialog.DialogResult=DialogResult.OK);p.Controls.Add(load);dialog.AcceptButton=load;
+p.Controls.Add(new Label{Text="Jelszó",AutoSize=true});p.Controls.Add(password);Button load=this.Button("Betöltés",()=>dialog.DialogResult=DialogResult.OK);p.Controls.Add(load);dialog.AcceptButton=load;
 if(dialog.ShowDialog(this)!=DialogResult.OK)return;
 try
 {

@@ -536,7 +536,7 @@ namespace MelmeVex
                     await Until(() => current.Episode == 1 && engine.State == 3, "back to the first");
                     Answer(window => Click(window, "Ne induljon tovább"));
                     engine.Seek(10500);
-                    await Until(() => engine.State == PlaybackState.Stopped && nextEpisodeDialog == null && endedEpisodeToken == playToken, "offer cancelled", 15000);
+                    await Until(() => engine.State == PlaybackState.Ended && nextEpisodeDialog == null && endedEpisodeToken == playToken, "offer cancelled", 15000);
                     await Task.Delay(1000);
                     Expect(current.Episode == 1, "cancel keeps the ended episode");
                 },

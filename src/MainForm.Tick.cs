@@ -64,8 +64,8 @@ public sealed partial class MainForm : Form {
       try{TimeSpan total=p.TotalProcessorTime;cpu=Math.Max(0,(total-lastCpu).TotalMilliseconds/(DateTime.Now-lastCpuSample).TotalMilliseconds/Environment.ProcessorCount*100);lastCpu=total;lastCpuSample=DateTime.Now;monitor.Text="CPU app: "+cpu.ToString("0.0")+"% • RAM app: "+p.WorkingSet64/1048576+" MB · Állapot: "+s+" • Újracsatlakozás: "+totalRetries;}finally{p.Dispose();}
     }
   }
-  private async void BtnPrevCloud_Click(object sender,EventArgs e){ await PlayEpisode(-1); }
-  private async void BtnNextCloud_Click(object sender,EventArgs e){ await PlayEpisode(+1); }
+  private async void BtnPrevEpisode_Click(object sender,EventArgs e){ await PlayEpisode(-1); }
+  private async void BtnNextEpisode_Click(object sender,EventArgs e){ await PlayEpisode(+1); }
   public async Task TestPlayback(string path)
   {
     try

@@ -111,7 +111,7 @@ namespace MelmeVex {
                 box.SelectedIndex = IdleClock.Hours(saved.IdleHours);
                 Label text = new Label { Dock = DockStyle.Top, Height = 65, Text = "Alapérték: 4 óra. Az utolsó 5 percben visszaszámlálás jelenik meg." };
                 // Saving restarts the idle period from now and closes any open countdown.
-                Button ok = B("Mentés", delegate { saved.IdleHours = box.SelectedIndex; Save(); ResetIdle(); dialog.Close(); }); ok.Dock = DockStyle.Bottom;
+                Button ok = Button("Mentés", delegate { saved.IdleHours = box.SelectedIndex; Save(); ResetIdle(); dialog.Close(); }); ok.Dock = DockStyle.Bottom;
                 dialog.Controls.Add(text); dialog.Controls.Add(box); dialog.Controls.Add(ok);
                 dialog.ShowDialog(fullMode ? (IWin32Window)fullWindow : this);
             }
@@ -128,9 +128,9 @@ namespace MelmeVex {
                 idlePrompt = new Form { Text = "Még nézed?", ControlBox = false, Size = new Size(700, 270), StartPosition = FormStartPosition.CenterParent, BackColor = Background, ForeColor = Color.White };
                 idleCountdown = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 22) };
                 FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 90, Padding = new Padding(12) };
-                actions.Controls.Add(B("Tovább nézem", delegate { ResetIdle(); }));
-                actions.Controls.Add(B("Időzítő beállítása", delegate { ResetIdle(); IdleSettings(); }));
-                actions.Controls.Add(B("Leállítás most", delegate { idleTimer.Stop(); idlePrompt.Close(); Close(); }));
+                actions.Controls.Add(Button("Tovább nézem", delegate { ResetIdle(); }));
+                actions.Controls.Add(Button("Időzítő beállítása", delegate { ResetIdle(); IdleSettings(); }));
+                actions.Controls.Add(Button("Leállítás most", delegate { idleTimer.Stop(); idlePrompt.Close(); Close(); }));
                 idlePrompt.Controls.Add(idleCountdown); idlePrompt.Controls.Add(actions);
                 // Clearing both fields lets a later tick build a fresh prompt and lets the idle
                 // filter record input again.
