@@ -77,9 +77,9 @@ namespace MelmeVex
                 dialog.Controls.Add(select);
                 // Picking only checks for an OK result; closing without a selection changes
                 // nothing.
-                if (dialog.ShowDialog(this) == DialogResult.OK && list.SelectedItem is Engine.Track)
+                if (dialog.ShowDialog(this) == DialogResult.OK && list.SelectedItem is Engine.Track track)
                 {
-                    engine.SelectTrack(subtitles, ((Engine.Track)list.SelectedItem).Id);
+                    engine.SelectTrack(subtitles, track.Id);
                 }
             }
         }
@@ -260,7 +260,7 @@ namespace MelmeVex
                 dialog.Controls.Add(panel);
                 panel.Controls.Add(new Label { Text = "Pasztellszínű téma", AutoSize = true });
                 var theme = new ComboBox { Width = 350, DropDownStyle = ComboBoxStyle.DropDownList };
-                theme.Items.AddRange((object[])Themes);
+                theme.Items.AddRange(Themes);
                 // Saved indices are clamped to the list ranges in case the stored value is out of
                 // range.
                 theme.SelectedIndex = Math.Max(0, Math.Min(7, saved.Theme));

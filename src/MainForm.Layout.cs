@@ -65,7 +65,7 @@ namespace MelmeVex {
             // least one item: with 96 visible items, page 1 is the last, because (1+1)*48 is not
             // below 96. Previous clamps at zero. Both buttons re-render even when the page did not
             // change.
-            var pager=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=44};previousPage=Button("‹ Előző",()=>{page=Math.Max(0,page-1);RenderTiles();});nextPage=Button("Következő ›",()=>{if((page+1)*48<visible.Count)page++;RenderTiles();});pager.Controls.Add(previousPage);pager.Controls.Add(nextPage);
+            var pager=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=44};previousPage=Button("‹ Előző",()=>{page=Math.Max(0,page-1);RenderTiles();});nextPage=Button("Következő ›",()=>{if((page+1)*TilesPerPage<visible.Count)page++;RenderTiles();});pager.Controls.Add(previousPage);pager.Controls.Add(nextPage);
             // Selecting a series with no seasons awaits LoadEpisodes before metadata or schedule
             // work starts. Metadata is not awaited, so several selections can have lookups running
             // at once. A null selection still clears the detail view before the method returns

@@ -23,9 +23,9 @@ public sealed partial class MainForm : Form {
     }
     if(!testing && (DateTime.Now-lastLicenseRefresh).TotalSeconds>=60)RefreshLicense();
     if((DateTime.Now-lastCleanup).TotalSeconds>=60){lastCleanup=DateTime.Now;rowEpg.Clear();rowProgrammes.Clear();channels.Invalidate();
-      // ToArray copies the keys first, because removing from the dictionary while enumerating it
+      // ToList copies the keys first, because removing from the dictionary while enumerating it
       // would throw.
-      if(SystemMemory.Low()){epgRows.Clear();if(saved.Xtream)library.Keys.Where(k=>k.Contains("|series.")||k.Contains("|vod.")).ToArray().ToList().ForEach(k=>library.Remove(k));if(kind=="live")ClearTiles();}
+      if(SystemMemory.Low()){epgRows.Clear();if(saved.Xtream)library.Keys.Where(k=>k.Contains("|series.")||k.Contains("|vod.")).ToList().ForEach(k=>library.Remove(k));if(kind=="live")ClearTiles();}
     }
     int s=engine.State;long t=engine.Time;long len=MediaDuration;
     time.Text=current!=null&&current.Kind=="live"?"● Élő adás":Format(t)+(len>0?" / "+Format(len):"");
@@ -41,7 +41,7 @@ public sealed partial class MainForm : Form {
       // Retries reset only after 15 s of steady progress, so a stream that keeps flapping keeps
       // its longer back-off.
       if(t!=lastTime && s==3){lastProgress=DateTime.Now;lastTime=t;if(stable==DateTime.MinValue)stable=DateTime.Now;if((DateTime.Now-stable).TotalSeconds>15)retries=0;retryAt=DateTime.MinValue;}
-      else if(!paused && saved.AutoReconnect && current.Kind=="live" && ((s==7||s==6)|| (s==3 && (DateTime.Now-lastProgress).TotalSeconds>=2) || (s>=3?false:(DateTime.Now-started).TotalSeconds>=15))){
+      else if(!paused && saved.AutoReconnect && current.Kind=="live" && ((s==7||s==PlaybackState.Ended)|| (s==3 && (DateTime.Now-lastProgress).TotalSeconds>=2) || (s<3&&(DateTime.Now-started).TotalSeconds>=15))){
         stable=DateTime.MinValue;
         // Back-off before a reconnect: the first retry is immediate, then 2^retries seconds,
         // capped at 30. For example, retries 1→2 s, 3→8 s, and 5 or more→30 s.
@@ -50,12 +50,12 @@ public sealed partial class MainForm : Form {
         // Resetting started and lastProgress gives the new attempt fresh 2 s and 15 s windows
         // before it can be judged stalled again.
         if(DateTime.Now>=retryAt){retries++;totalRetries++;retryAt=DateTime.MinValue;started=lastProgress=DateTime.Now;
-          // Setting lastCrop to -1 makes the line-40 check reapply the zoom crop to the reopened
+          // Setting lastCrop to -1 makes the crop check above reapply the zoom crop to the reopened
           // stream.
           try{await engine.Play(current.Url);lastCrop=-1;}catch{status.Text="Újracsatlakozás sikertelen • újrapróbálom…";}}
       }
     }
-    if(s==6)await OfferNextEpisode();
+    if(s==PlaybackState.Ended)await OfferNextEpisode();
     if((DateTime.Now-lastSave).TotalSeconds>=10){SaveMark();Save();lastSave=DateTime.Now;}
     if(current!=null&&current.Kind=="live"){Programme pr=schedule.FirstOrDefault(p=>DateTime.Now>=p.Start&&DateTime.Now<p.End);if(pr!=null)details.Text=pr.ToString();}
     if(monitorEnabled && (DateTime.Now-lastCpuSample).TotalSeconds>=2){Process p=Process.GetCurrentProcess();
@@ -73,16 +73,12 @@ public sealed partial class MainForm : Form {
       Item selected = new Item { Id = "series-test", Name = "Teszt sorozat", Kind = "series" };
       var episode = new Item { Id = "episode-test", Name = "Első epizód", Kind = "episode", Season = 1, Episode = 1, Url = new Uri(path).AbsoluteUri };
       episodeQueue = new List<Item> { episode };
-      EventHandler chooseFirst = null;
       Item chosen;
       using(var chooser = new EpisodePicker(selected.Name, episodeQueue, "", Background, Card, Accent))
       {
         chooser.ShowInTaskbar = false; chooser.Opacity = 0;
-        chooser.Shown += chooseFirst = delegate {
-          var action = new Action(delegate { chooser.AcceptFirstForTest(); });
-          // BeginInvoke defers the accept until the modal loop is running.
-          BeginInvoke(action);
-        };
+        // BeginInvoke defers the accept until the modal loop is running.
+        chooser.Shown += delegate { BeginInvoke(new Action(chooser.AcceptFirstForTest)); };
         if(chooser.ShowDialog(this) != DialogResult.OK) throw new Exception("Episode picker did not accept selection");
         chosen = chooser.SelectedEpisode;
       }

@@ -58,13 +58,11 @@ public sealed partial class MainForm : Form {
       }
       if (MessageBox.Show(this, "Új MelmeVex " + Json.S(reply,"version") + " érhető el. Letöltöd és elindítod a telepítőt? A listák és a licenc megmaradnak.", "Frissítés", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
       using (UpdateProgressDialog progressDialog = new UpdateProgressDialog()) {
-        System.Action<int,int,string> progress = delegate(int stage, int percent, string message) { progressDialog.Report(stage, percent, message); };
         using (CancellationTokenSource updateCancel = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token)) {
           // Closing the progress dialog cancels the download through the linked token.
-          FormClosingEventHandler cancelOnClose = delegate { updateCancel.Cancel(); };
-          progressDialog.FormClosing += cancelOnClose;
+          progressDialog.FormClosing += delegate { updateCancel.Cancel(); };
           progressDialog.Show(this);
-          string installer = await DownloadUpdate(reply, updateCancel.Token, progress);
+          string installer = await DownloadUpdate(reply, updateCancel.Token, progressDialog.Report);
           if (closing || updateCancel.IsCancellationRequested) return;
           progressDialog.Report(3, 100, "Letöltés és ellenőrzés kész. A telepítő megnyílik, majd megvárja a lejátszó bezárását.");
           // The installer receives this process id and waits for the player to exit.

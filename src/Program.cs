@@ -19,7 +19,7 @@ namespace MelmeVex
             try
             {
                 if (args.Contains("--self-test")) return Tests.Run();
-            if (args.Contains("--next-episode-smoke")) return Tests.NextEpisodeSmoke();
+                if (args.Contains("--next-episode-smoke")) return Tests.NextEpisodeSmoke();
                 if (args.Contains("--job-tests")) return MainForm.JobTests(args);
                 // Any of these flags starts the form in smoke mode; --monitor-smoke alone does
                 // not, so it only matters together with one of them.
