@@ -66,10 +66,8 @@ namespace MelmeVex {
             // below 96. Previous clamps at zero. Both buttons re-render even when the page did not
             // change.
             var pager=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=44};previousPage=Button("‹ Előző",()=>{page=Math.Max(0,page-1);RenderTiles();});nextPage=Button("Következő ›",()=>{if((page+1)*TilesPerPage<visible.Count)page++;RenderTiles();});pager.Controls.Add(previousPage);pager.Controls.Add(nextPage);
-            // Selecting a series with no seasons awaits LoadEpisodes before metadata or schedule
-            // work starts. Metadata is not awaited, so several selections can have lookups running
-            // at once. A null selection still clears the detail view before the method returns
-            // early. Only live items load a schedule.
+            // Selecting a channel shows its details and starts it (OnChannelSelected); a double-click
+            // also opens full screen, and Enter starts it.
             tiles.Dock=DockStyle.Fill;tiles.AutoScroll=true;tiles.Padding=new Padding(4);StyleList(channels);channels.Dock=DockStyle.Fill;channels.SelectedIndexChanged+=OnChannelSelected;channels.DoubleClick+=OnChannelDoubleClick;channels.KeyDown+=OnChannelKeyDown;channels.DisplayMember="Name";catalogue.Controls.Add(tiles);catalogue.Controls.Add(channels);catalogue.Controls.Add(pager);catalogue.Controls.Add(controls);
             localTools=new Panel{Dock=DockStyle.Top,Height=54,Visible=false};var localButtons=new FlowLayoutPanel{Dock=DockStyle.Fill,WrapContents=false};localButtons.Controls.Add(Button("USB / HDD",async()=>await OpenLocal(false)));localButtons.Controls.Add(Button("Hálózat",async()=>await OpenLocal(true)));localTools.Controls.Add(localButtons);catalogue.Controls.Add(localTools);
             playerHost.Dock=DockStyle.Fill;playerHost.Padding=new Padding(16);playerHost.BackColor=Card;right.Controls.Add(playerHost,1,0);
@@ -95,10 +93,10 @@ namespace MelmeVex {
             // The second footer column is widened to 470 pixels before the licence label is added.
             // The earlier width of 270 is overridden.
             status.Dock=DockStyle.Fill;status.ForeColor=Accent;status.Text="MelmeVex • Adj hozzá lejátszási listát a kezdéshez";bottom.Controls.Add(status,0,0);monitor.Dock=DockStyle.Fill;monitor.ForeColor=Accent;monitor.Font=new Font("Segoe UI",10);monitor.TextAlign=ContentAlignment.MiddleRight;monitor.Visible=monitorEnabled;bottom.Controls.Add(monitor,0,1);licenseFooter.Dock=DockStyle.Fill;licenseFooter.Font=new Font("Segoe UI",10);licenseFooter.AutoEllipsis=true;UpdateLicenseFooter();licenseFooter.ForeColor=Accent;licenseFooter.TextAlign=ContentAlignment.MiddleRight;bottom.ColumnStyles[1].Width=470;bottom.Controls.Add(licenseFooter,1,0);
-            // Both Shown handlers fire together: the 30-second presence timer starts and Load runs
-            // at the same time, so a Watch tick can arrive before Load has finished. The presence
-            // timer is disposed on FormClosed, and the async FormClosing handler returns to the
-            // framework at its first await, so closing is not held back by CloseApplication.
+            // Both Shown handlers fire together: the 30-second presence timer starts and Startup
+            // runs at the same time, so a heartbeat tick can arrive before Startup has finished. The
+            // presence timer is disposed on FormClosed. MainFormClosing cancels the first close and
+            // closes the form again once the engine is disposed.
             timer.Interval=500;timer.Tick+=async(s,e)=>await Tick();KeyDown+=OnFormKeyDown;var presenceTimer=new System.Windows.Forms.Timer{Interval=30000};presenceTimer.Tick+=OnHeartbeatTick;Shown+=(s,e)=>presenceTimer.Start();FormClosed+=(s,e)=>presenceTimer.Dispose();Shown+=(s,e)=>Startup();FormClosing+=MainFormClosing;} // main window
     }
 }

@@ -25,7 +25,7 @@ e.Cancel=true;this.closing=true;this.CancelNextEpisode();this.timer.Stop();this.
 // a form that is already shutting down.
 if(this.fullWindow!=null) { this.fullWindow.FormClosing-=this.FullClosing; this.fullWindow.Close(); }
 this.Enabled=false;
-// Destroy runs off the UI thread so the window stays responsive while the engine shuts down; the
+// Dispose runs off the UI thread so the window stays responsive while the engine shuts down; the
 // form is disabled first so no input reaches a half-torn-down player.
 if(this.engine!=null)await Task.Run(()=>this.engine.Dispose());
 this.engine=null;

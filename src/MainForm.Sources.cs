@@ -157,8 +157,8 @@ namespace MelmeVex
     status.Text="A távoli lista nem tölthető be; a korábbi lista megmaradt.";
     if(revision!=null)
      AckWebRevision(revision.Value);
-    // Rethrown so callers see the failure. RemoteImport swallows it, while RemotePoll shows the
-    // message in the status bar.
+    // Rethrown so callers see the failure. RemoteImport and SyncWebPlaylists swallow it; the status
+    // bar already shows the message.
     throw;
    }
    finally
