@@ -10,20 +10,18 @@ namespace MelmeVex
 {
     public sealed partial class MainForm : Form
     {
-            /// <summary>
-            /// Menu entries are matched on their Hungarian display text, so renaming a menu label
-            /// changes which branch runs. Any label not matched here falls through to the live
-            /// channel list.
-            /// </summary>
-            async void Section(string target)
-            {
-                {
-                    if (target == "Beállítások")
-                    SettingsDialog(); else
-                    if (target == "Médialejátszó") await OpenLocal(false);
-                    else await Switch(target == "Filmek" ? "movie" : target == "Sorozatok" ? "series" : "live"); 
-                }
-            }
+        /// <summary>
+        /// Menu entries are matched on their Hungarian display text, so renaming a menu label
+        /// changes which branch runs. Any label not matched here falls through to the live
+        /// channel list.
+        /// </summary>
+        async void Section(string target)
+        {
+            if (target == "Beállítások")
+                SettingsDialog();
+            else if (target == "Médialejátszó") await OpenLocal(false);
+            else await Switch(target == "Filmek" ? "movie" : target == "Sorozatok" ? "series" : "live");
+        }
 
         async void OnImportClick(object sender, EventArgs e)
         {
